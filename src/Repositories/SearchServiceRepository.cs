@@ -1,9 +1,8 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.Repositories;
 using ElleLix.Search.Client;
-using ElleLix.Search.Client.Exceptions;
 using ElleLix.Search.Client.Models;
-using ElleLix.Search.Client.RetryRequestHandler;
+using Index = ElleLix.Search.Client.Models.Index;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

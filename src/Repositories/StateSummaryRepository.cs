@@ -1,6 +1,5 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.Repositories;
-using ElleLix.Logger;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

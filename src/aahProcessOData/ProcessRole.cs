@@ -5,7 +5,6 @@ using Microsoft.AspNet.OData.Extensions;
 using Owin;
 using System.Web.Http;
 using System.Web.Http.OData.Builder;
-using System.Web.Http.OData.Extensions;
 using ElleLix.Historian.Models;
 using ElleLix.Historian.OData.V1;
 
@@ -26,7 +25,7 @@ namespace ElleLix.Historian.OData
             System.Web.Http.OData.Builder.ODataConventionModelBuilder modelBuilder, IAppBuilder appBuilder)
         {
             // Initialize the variables in the controller base class.
-            IRepositoryFactory repositoryFactory = new RepositoryFactory();
+            RepositoryFactory repositoryFactory = new RepositoryFactory();
             ITaskFactory taskFactory = new TaskFactory(repositoryFactory, false);
             ICacheFactory cacheFactory = new CacheFactory();
             ODataControllerBase.Initialize(
@@ -52,7 +51,7 @@ namespace ElleLix.Historian.OData
             Microsoft.AspNet.OData.Builder.ODataConventionModelBuilder modelBuilder, IAppBuilder appBuilder)
         {
             // Initialize the variables in the controller base class.
-            IRepositoryFactory repositoryFactory = new RepositoryFactory();
+            RepositoryFactory repositoryFactory = new RepositoryFactory();
             ITaskFactory taskFactory = new TaskFactory(
                 repositoryFactory,
                 false);

@@ -3,12 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using ElleLix.Historian.Utility;
 using ElleLix.Historian.Models;
-using ElleLix.Historian.Constants;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.OData.Utility;
-using Common.ReportingService.Models.Response;
 using System.Collections.Specialized;
 
 namespace ElleLix.Historian.OData.Repositories

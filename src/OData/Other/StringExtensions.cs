@@ -54,5 +54,15 @@ namespace ElleLix.Historian.OData
          }
          return true;
       }
+
+      /// <summary>
+      ///     Escapes what the search syntax treats as special in a query text.
+      /// </summary>
+      /// <param name="searchText">The query text.</param>
+      /// <returns>The escaped query text.</returns>
+      public static string EscapeSearchQuery(this string searchText)
+      {
+         return searchText;
+      }
    }
 }

@@ -1,6 +1,5 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.SearchMetadata;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

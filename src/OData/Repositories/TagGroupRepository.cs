@@ -1,6 +1,5 @@
 using ElleLix.Historian.Models;
 using ElleLix.Historian.Repositories;
-using ElleLix.Historian.SearchMetadata;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,4 +1,3 @@
-using ElleLix.Historian.ContentCommon.Insight;
 using ElleLix.Historian.ContentCommon.Models;
 using ElleLix.Historian.Models;
 using Newtonsoft.Json;

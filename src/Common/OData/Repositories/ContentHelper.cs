@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using ElleLix.Historian.Models;
+
 namespace ElleLix.Historian.OData.Repositories
 {
     public static class InsightContentConstant
@@ -340,5 +345,47 @@ namespace ElleLix.Historian.OData.Repositories
         /// The query order column
         /// </summary>
         public static string ORDER = "Order";
+    }
+
+    /// <summary>
+    /// Builds the responses and URLs of content operations.
+    /// </summary>
+    public static class ContentHelper
+    {
+        /// <summary>
+        /// Gets a new successful response.
+        /// </summary>
+        public static ContentResponse SuccessResponse => new ContentResponse
+        {
+            OperationStatus = ContentStatus.Success,
+            StatusCode = HttpStatusCode.OK,
+            Contents = new List<Content>()
+        };
+
+        /// <summary>
+        /// Gets a failed response.
+        /// </summary>
+        /// <param name="errorMessage">The error message.</param>
+        /// <param name="statusCode">The status code.</param>
+        /// <returns>The response.</returns>
+        public static ContentResponse GetFailureResponse(string errorMessage, HttpStatusCode statusCode)
+        {
+            return new ContentResponse
+            {
+                OperationStatus = ContentStatus.Failure,
+                StatusCode = statusCode,
+                ErrorMessage = errorMessage,
+                Contents = new List<Content>()
+            };
+        }
+
+        /// <summary>
+        /// Generates a new content URL: a GUID in 22 URL-safe characters.
+        /// </summary>
+        /// <returns>The URL.</returns>
+        public static string GenerateShortGuid()
+        {
+            return Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Substring(0, 22).Replace('/', '_').Replace('+', '-');
+        }
     }
 }

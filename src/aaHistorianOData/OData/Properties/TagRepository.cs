@@ -13,7 +13,6 @@ namespace ElleLix.Historian.OData.Repositories
     using System.Threading.Tasks;
     using System.Web.Http;
     using ElleLix.Historian.Models;
-    using ElleLix.Historian.Models.Events;
     using ElleLix.Historian.Repositories;
 
     /// <summary>
