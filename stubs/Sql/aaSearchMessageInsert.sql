@@ -1,0 +1,1 @@
+INSERT INTO SearchMessage (JobId, IndexingMessage, DocumentType) VALUES (@JobId, @IndexingMessage, @DocumentType);
