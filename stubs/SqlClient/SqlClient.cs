@@ -435,7 +435,7 @@ namespace System.Data.SqlClient
             return string.Join(";", sql.Split(';').Select(statement =>
             {
                 Match top = Regex.Match(statement, @"\bSELECT\s+TOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase);
-                return top.Success ? statement.Remove(top.Index, top.Length).Insert(top.Index, "SELECT").TrimEnd() + " LIMIT " + top.Groups[1].Value : statement;
+                return top.Success ? statement.Remove(top.Index, top.Length).Insert(top.Index, "SELECT ").TrimEnd() + " LIMIT " + top.Groups[1].Value : statement;
             }));
         }
 
