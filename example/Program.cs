@@ -41,6 +41,10 @@ namespace ElleLix.Historian.OData.Example
                 {
                     result = Handle(line.Trim());
                 }
+                catch (AggregateException ex) when (ex.InnerException is HttpResponseException http)
+                {
+                    result = new { http.Response.StatusCode };
+                }
                 catch (Exception ex)
                 {
                     result = new { Error = (ex.InnerException ?? ex).Message };

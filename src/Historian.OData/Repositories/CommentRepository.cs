@@ -130,7 +130,7 @@ namespace ElleLix.Historian.OData.Repositories
                             if (comment.SharedTime.HasValue)
                             {
                                 var sqlParameterSharedTimeSharedMode = cmd.Parameters.Add("@LastSharedDateTimeUtc", System.Data.SqlDbType.DateTime2);
-                                sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.DateTime;
+                                sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.UtcDateTime;
 
                                 var sqlParameterSharedTimeForSharedModeLocal = cmd.Parameters.Add("@LastSharedDateTime", System.Data.SqlDbType.DateTime2);
                                 sqlParameterSharedTimeForSharedModeLocal.Value = comment.SharedTime.Value.ToLocalTime().DateTime;
@@ -197,7 +197,7 @@ namespace ElleLix.Historian.OData.Repositories
                                 sqlParameterLocalDateTime.Value = ((DateTimeOffset)comment.DynamicProperties["DateTime"]).ToLocalTime().DateTime;
 
                                 var sqlParameterUtcDateTime = cmd.Parameters.Add("@DateTimeUtc", System.Data.SqlDbType.DateTime2);
-                                sqlParameterUtcDateTime.Value = ((DateTimeOffset)comment.DynamicProperties["DateTime"]).DateTime;
+                                sqlParameterUtcDateTime.Value = ((DateTimeOffset)comment.DynamicProperties["DateTime"]).UtcDateTime;
 
                                 cmd.Parameters.Add("@Content", System.Data.SqlDbType.NVarChar).Value = comment.Text;
                                 cmd.Parameters.Add("@CommentsType", System.Data.SqlDbType.NVarChar).Value = comment.Type;
@@ -206,7 +206,7 @@ namespace ElleLix.Historian.OData.Repositories
                                 if (comment.SharedTime.HasValue)
                                 {
                                     var sqlParameterSharedTimeSharedMode = cmd.Parameters.Add("@LastSharedDateTimeUtc", System.Data.SqlDbType.DateTime2);
-                                    sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.DateTime;
+                                    sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.UtcDateTime;
 
                                     var sqlParameterSharedTimeForSharedModeLocal = cmd.Parameters.Add("@LastSharedDateTime", System.Data.SqlDbType.DateTime2);
                                     sqlParameterSharedTimeForSharedModeLocal.Value = comment.SharedTime.Value.ToLocalTime().DateTime;
