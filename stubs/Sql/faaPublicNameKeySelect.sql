@@ -1,0 +1,2 @@
+-- params: @GroupKey
+SELECT NameKey AS item FROM PublicGroupTag WHERE GroupKey = @GroupKey
