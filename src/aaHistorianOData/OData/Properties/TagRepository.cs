@@ -198,7 +198,7 @@ namespace ElleLix.Historian.OData.Repositories
             {
                 // With a filter we apply ugly 'top' and postpone applying skip/skipToken
                 // until we have finished filtering.                
-                top += skip;
+                top = top == 0 ? 0 : top + skip;
                 skipToken = Convert.ToInt32(skipToken).ToString();
             }
 
@@ -1123,7 +1123,7 @@ namespace ElleLix.Historian.OData.Repositories
                     int index = 0;
                     using (SqlDataReader rdr = cmd.ExecuteReader())
                     {
-                        while (rdr.Read() && index <= top)
+                        while (rdr.Read() && (top == 0 || index <= top))
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {
