@@ -56,13 +56,19 @@ namespace ElleLix.Historian.OData
       }
 
       /// <summary>
-      ///     Escapes what the search syntax treats as special in a query text.
+      ///     Escapes what the search syntax treats as special in a query text. The '*' wildcards and the spaces
+      ///     between words stay; a text quoted as a whole stays a phrase, only '\' and '"' inside it escaped.
       /// </summary>
       /// <param name="searchText">The query text.</param>
       /// <returns>The escaped query text.</returns>
       public static string EscapeSearchQuery(this string searchText)
       {
-         return searchText;
+         if (searchText.Length > 1 && searchText.StartsWith("\"") && searchText.EndsWith("\""))
+         {
+            return "\"" + Regex.Replace(searchText.Substring(1, searchText.Length - 2), @"[\\""]", @"\$0") + "\"";
+         }
+
+         return Regex.Replace(searchText, @"[\\+\-=&|><!(){}\[\]^""~?:/]", @"\$0");
       }
    }
 }
