@@ -145,7 +145,7 @@ namespace ElleLix.Historian.Models
         public string FQN { get; set; }
         public string EndDateTime { get; set; }
         public string QueryParams { get; set; }
-        public string Qid { get; set; }
+        public string QueryId { get; set; }
         public string InstanceId { get; set; }
         public uint SkipRows { get; set; }
     }

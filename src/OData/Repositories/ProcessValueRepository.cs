@@ -261,7 +261,7 @@ namespace ElleLix.Historian.OData.Repositories
                     FQN = lastProcessValue.FullyQualifiedName,
                     EndDateTime = lastProcessValue.DateTime.ToString("o"),
                     QueryParams = JsonConvert.SerializeObject(queryParam),
-                    Qid = qid.ToString(),
+                    QueryId = qid.ToString(),
                     InstanceId = retrievalInstance,
                     SkipRows = skipRows
                 };
