@@ -58,8 +58,8 @@ namespace ElleLix.Historian.OData.Repositories
             uint skipRowsFromSkipToken = Helper.GetSkipRowsFromSkiptoken(skipToken);
             uint skipRows = skipRowsFromSkipToken + (uint)queryParam.Skip;
 
-            DateTime startDateTime = DateTime.SpecifyKind(queryParam.StartTime.Value.DateTime, DateTimeKind.Utc);
-            DateTime endDateTime = DateTime.SpecifyKind(queryParam.EndTime.Value.DateTime, DateTimeKind.Utc);
+            DateTime startDateTime = queryParam.StartTime.Value.UtcDateTime;
+            DateTime endDateTime = queryParam.EndTime.Value.UtcDateTime;
 
             var queryArgs = CreateNamespaceStateSummaryQueryArgs(queryParam, startDateTime, endDateTime);
 
@@ -189,6 +189,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

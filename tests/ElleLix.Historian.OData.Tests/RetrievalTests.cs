@@ -41,6 +41,11 @@ namespace ElleLix.Historian.OData.Tests
             Assert.Equal(new[] { 0, 1 }, new[] { full[5].OpcQuality, full[5].Quality });
             Assert.Equal("2026-01-01T00:12:00.0000000Z", full[2].DateTime.ToString("o"));
 
+            var east = Query("Full", "R4Flow.PV");
+            east.StartTime = East(east.StartTime);
+            east.EndTime = East(east.EndTime);
+            Assert.Equal(new double?[] { 10, 20, 20, 15, 30, null, 40 }, Values(east).Items.Select(v => v.Value));
+
             Assert.Equal(new double?[] { 10, 20, 15, 30, null, 40 }, Values(Query("Delta", "R4Flow.PV")).Items.Select(v => v.Value));
             Assert.Equal(new[] { "Auto", "Manual", "Auto", "Off", "Off" }, Values(Query("Cyclic", "R4Mode")).Items.Select(v => v.StringValue));
             Assert.Equal(new double?[] { 10, 18.125, 25, 30, 40 }, Values(Query("Interpolated", "R4Flow.PV")).Items.Select(v => v.Value));
@@ -118,6 +123,20 @@ namespace ElleLix.Historian.OData.Tests
             rows = repository.GetValues(query).Result.Items.ToList();
             Assert.All(rows, r => Assert.Null(r.Analog));
             Assert.Equal(new[] { 100.0 }, rows.Single(r => r.FullyQualifiedName == "R4Flow.PV" && r.StartDateTime == Start.UtcDateTime.AddMinutes(10)).Split.Select(s => s.Percent));
+
+            // A cycle with no state before the pump's first sample keeps its analog row beside the next cycle's states.
+            var early = Summary(600000, 10, "R4Pump.State");
+            early.StartTime = East(Start.AddMinutes(-10));
+            early.EndTime = East(early.EndTime);
+            early.Top = 1;
+            early.IsEvaluateAnalogSummary = true;
+            early.IsEvaluateStateSummary = true;
+            rows = repository.GetValues(early).Result.Items.OrderBy(r => r.StartDateTime).ToList();
+            Assert.Equal(new[] { Start.UtcDateTime.AddMinutes(-10), Start.UtcDateTime }, rows.Select(r => r.StartDateTime));
+            Assert.Equal(new[] { true, false }, rows.Select(r => r.Analog != null));
+            var unknown = Summary(600000, 10, "R4Unknown");
+            unknown.IsEvaluateAnalogSummary = true;
+            Assert.Contains("ErrorCodeStr:NoTagFound", Assert.Throws<ArgumentException>(() => repository.GetValues(unknown).Result).Message);
         }
 
         [Fact]
@@ -137,6 +156,9 @@ namespace ElleLix.Historian.OData.Tests
             Assert.Equal(64, first.OpcQuality);
             Assert.Equal(29, rows[1].Average);
             Assert.Equal(new Dictionary<string, object> { ["R4Mode"] = "Auto", ["R4Pump.State"] = 0.0 }, rows[1].DynamicProperties);
+            query.StartTime = East(query.StartTime);
+            query.EndTime = East(query.EndTime);
+            Assert.Equal(Start.UtcDateTime, repository.GetValues(query).Result.Items.First().StartDateTime);
 
             var paged = Summary(1000, 0, "R4Flow.PV");
             paged.EndTime = Start.AddSeconds(5001);
@@ -177,6 +199,10 @@ namespace ElleLix.Historian.OData.Tests
             StateSummary pumpOff = rows[4];
             Assert.Equal(new double[] { 0, 3, 2, 1500000, 660000, 330000 }, new[] { pumpOff.Value, pumpOff.Count, pumpOff.CountContained, pumpOff.Total, pumpOff.TotalContained, pumpOff.AverageContained });
             Assert.Equal(100, rows[6].Percent);
+
+            query.StartTime = East(query.StartTime);
+            query.EndTime = East(query.EndTime);
+            Assert.Equal(Start.UtcDateTime, repository.GetValues(query).Result.Items.First().StartDateTime);
         }
 
         private static RepositoryResponse<ProcessValue> Values(HistorianQueryParameter query, IDictionary<string, object> skipToken = null)
@@ -193,6 +219,11 @@ namespace ElleLix.Historian.OData.Tests
         {
             return new SummaryQueryParameter { FullyQualifiedTagNames = tags, StartTime = Start, EndTime = Start.AddMinutes(minutes), RetrievalMode = "Cyclic", Resolution = resolution };
         }
+
+        /// <summary>
+        /// The same time as the host receives it from a caller two hours east of UTC.
+        /// </summary>
+        private static DateTimeOffset East(DateTimeOffset? time) => time.Value.ToOffset(TimeSpan.FromHours(2));
 
         /// <summary>
         /// The skip token a page returned, as the host hands it back for the next page.

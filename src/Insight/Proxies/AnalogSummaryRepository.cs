@@ -76,8 +76,8 @@ namespace ElleLix.Historian.OData.Repositories
 
             uint skipRows = Helper.GetSkipRowsFromSkiptoken(skipToken) + (uint)queryParam.Skip;
 
-            var startDateTime = DateTime.SpecifyKind(queryParam.StartTime.Value.DateTime, DateTimeKind.Utc);
-            var endDateTime = DateTime.SpecifyKind(queryParam.EndTime.Value.DateTime, DateTimeKind.Utc);
+            var startDateTime = queryParam.StartTime.Value.UtcDateTime;
+            var endDateTime = queryParam.EndTime.Value.UtcDateTime;
 
             NamespaceAnalogSummaryQueryArgs queryArgs = this.CreateNamespaceAnalogSummaryQueryArgs(queryParam, startDateTime, endDateTime);
             queryArgs.SkipRows = Convert.ToUInt32(skipRows);
@@ -238,7 +238,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception)
             {
-                // Query errors end the read; the rows read so far are returned.
+                throw;
             }
             finally
             {

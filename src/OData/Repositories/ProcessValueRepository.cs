@@ -79,8 +79,8 @@ namespace ElleLix.Historian.OData.Repositories
 
                 var nmspaceHistoryQueryArgs = new NamespaceHistoryQueryArgs()
                 {
-                    StartDateTime = DateTime.SpecifyKind(queryParam.StartTime.Value.DateTime, DateTimeKind.Utc),
-                    EndDateTime = DateTime.SpecifyKind(queryParam.EndTime.Value.DateTime, DateTimeKind.Utc),
+                    StartDateTime = queryParam.StartTime.Value.UtcDateTime,
+                    EndDateTime = queryParam.EndTime.Value.UtcDateTime,
                     RetrievalMode = queryRetrievalMode,
                     Resolution = (ulong)queryParam.Resolution,
                     ValueDeadband = Convert.ToSingle(queryParam.ValueDeadband),

@@ -80,8 +80,8 @@ namespace ElleLix.Historian.OData.Repositories
             NameValueCollection queryOptions = new NameValueCollection();
             Helper.ValidateSummaryRetrievalMode(queryParam);
 
-            DateTime startDateTimeUtc = DateTime.SpecifyKind(queryParam.StartTime.Value.DateTime, DateTimeKind.Utc);
-            DateTime endDateTimeUtc = DateTime.SpecifyKind(queryParam.EndTime.Value.DateTime, DateTimeKind.Utc);
+            DateTime startDateTimeUtc = queryParam.StartTime.Value.UtcDateTime;
+            DateTime endDateTimeUtc = queryParam.EndTime.Value.UtcDateTime;
 
             var analogArgs =
                 CreateNamespaceAnalogSummaryQueryArgs(queryParam, startDateTimeUtc, endDateTimeUtc);
@@ -173,11 +173,11 @@ namespace ElleLix.Historian.OData.Repositories
         private Dictionary<string, List<Summary>> MergeSummaryResult(Dictionary<string, Summary> analogSummaryValues, Dictionary<string, Summary> stateSummaryValues)
         {
             Dictionary<string, List<Summary>> mergedSummary = new Dictionary<string, List<Summary>>();
-            var combinedSummaryValues = stateSummaryValues.Keys;
+            IEnumerable<string> combinedSummaryValues = stateSummaryValues.Keys.Union(analogSummaryValues.Keys);
 
             if (analogSummaryValues.Count > stateSummaryValues.Count)
             {
-                combinedSummaryValues = analogSummaryValues.Keys;
+                combinedSummaryValues = analogSummaryValues.Keys.Union(stateSummaryValues.Keys);
             }
             foreach (var key in combinedSummaryValues)
             {
@@ -319,6 +319,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -393,6 +394,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
