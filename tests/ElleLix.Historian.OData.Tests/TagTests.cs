@@ -100,6 +100,7 @@ INSERT INTO PrivateGroupTag (GroupKey, NameKey) SELECT 33, NameKey FROM Tag WHER
             Assert.Equal(new[] { "T3Pump.States", "T3Tank.Level" }, List(new TagRepositoryRequest { Filter = "startswith(TagName,'T3')", SkipToken = "6" }));
             Assert.Equal(everything.Skip(3), List(new TagRepositoryRequest { Skip = 3 }));
             Assert.Equal(everything.Skip(5), List(new TagRepositoryRequest { Skip = 2, SkipToken = "3" }));
+            Assert.Equal(everything.Take(2), List(new TagRepositoryRequest { Top = 2 }));
         }
 
         [Fact]
@@ -126,10 +127,11 @@ INSERT INTO PrivateGroupTag (GroupKey, NameKey) SELECT 33, NameKey FROM Tag WHER
             Tag[] byIds = Tags().GetAllTags(new TagRepositoryRequest { TagIds = new[] { "11111111-3333-4000-a000-000000000008", Old1 } }).Items.ToArray();
             Assert.Equal(new[] { "T3Tank.Level", "T3Pump.PV" }, Names(byIds));
             Assert.Equal(Guid.Parse(Old1), byIds[1].ExtendedProperties["TagId"]);
+            Assert.Throws<InvalidOperationException>(() => Tags().GetAllTags(new TagRepositoryRequest { TagIds = new[] { "11111111-3333-4000-a000-0000000000ff" } }));
 
-            Tag[] versions = Tags().GetAllTags(new TagRepositoryRequest { FullyQualifiedNames = new[] { "T3Pump.PV" }, AllVersions = true }).Items.ToArray();
-            Assert.Equal(new[] { Old1, Old2, Real }.Select(Guid.Parse).Cast<object>(), versions.Select(t => t.ExtendedProperties["TagId"]));
-            Assert.All(versions, t => Assert.Equal("T3Pump.PV", t.FQN));
+            Tag[] versions = Tags().GetAllTags(new TagRepositoryRequest { FullyQualifiedNames = new[] { "T3Pump.PV", "T3Tank.Level" }, AllVersions = true }).Items.ToArray();
+            Assert.Equal(new[] { Old1, Old2, Real, "11111111-3333-4000-a000-000000000008" }.Select(Guid.Parse).Cast<object>(), versions.Select(t => t.ExtendedProperties["TagId"]));
+            Assert.Equal(new[] { "T3Pump.PV", "T3Pump.PV", "T3Pump.PV", "T3Tank.Level" }, Names(versions));
         }
 
         [Fact]

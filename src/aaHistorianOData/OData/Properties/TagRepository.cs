@@ -260,12 +260,14 @@ namespace ElleLix.Historian.OData.Repositories
                     else
                     {
                         Guid errid = Guid.NewGuid();
+                        Helper.ThrowQueryErrorException("GetActiveTagMetadataByTagnames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
                 }
             }
             catch (Exception)
             {
+                throw;
             }
 
             IEnumerable<Models.TagExtendedProperty> extendedProperties = null;
@@ -690,12 +692,14 @@ namespace ElleLix.Historian.OData.Repositories
                     else
                     {
                         Guid errid = Guid.NewGuid();
+                        Helper.ThrowQueryErrorException("GetActiveTagMetadataByTagnames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
                 }
             }
             catch (Exception)
             {
+                throw;
             }
 
             IEnumerable<Models.TagExtendedProperty> extendedProperties = null;
@@ -756,12 +760,14 @@ namespace ElleLix.Historian.OData.Repositories
                     else
                     {
                         Guid errid = Guid.NewGuid();
+                        Helper.ThrowQueryErrorException("GetTagNamesByTagIds", err, string.Join(",", tagIdGuids), Helper.IsArgumentError(err));
                         break;
                     }
                 }
             }
             catch (Exception)
             {
+                throw;
             }
 
             return this.ConvertToTags(cancellationToken, tagNames, tagIdGuids);
@@ -798,15 +804,17 @@ namespace ElleLix.Historian.OData.Repositories
                     else
                     {
                         Guid errid = Guid.NewGuid();
+                        Helper.ThrowQueryErrorException("GetTagIdsfromTagNames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
                 }
             }
             catch (Exception)
             {
+                throw;
             }
 
-            return this.ConvertToTags(cancellationToken, tagIds, request.FullyQualifiedNames);
+            return this.ConvertToTags(cancellationToken, tagIds, this.GetTagByIds(tagIds.Select(tagId => tagId.ToString())).Select(tag => tag.FQN).ToList());
         }
         
         /// <summary>
@@ -1123,7 +1131,7 @@ namespace ElleLix.Historian.OData.Repositories
                     int index = 0;
                     using (SqlDataReader rdr = cmd.ExecuteReader())
                     {
-                        while (rdr.Read() && (top == 0 || index <= top))
+                        while (rdr.Read() && (top == 0 || index < top))
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {
@@ -1398,7 +1406,7 @@ namespace ElleLix.Historian.OData.Repositories
                 }
 
                 Tag model = new Tag();
-                model.FQN = fullyQualifiedNames.FirstOrDefault();
+                model.FQN = fullyQualifiedNames.ElementAtOrDefault(index);
                 model.ExtendedProperties.Add("TagId", tagIds[index]);
                 index++;
 
