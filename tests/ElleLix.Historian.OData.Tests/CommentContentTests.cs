@@ -156,6 +156,9 @@ namespace ElleLix.Historian.OData.Tests
         {
             ContentResponse created = Upsert("c5ann", NewContent("C5 Job trend", "c5-job", 73, "c5job"));
             Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            var unopened = NewContent("C5 Unopened", "c5-unopened");
+            unopened.LastAccessedDateTime = null;
+            Assert.Equal(HttpStatusCode.Created, Upsert("c5ann", unopened).StatusCode);
 
             var update = NewContent("C5 Job trend renamed", "c5-job", 73, "c5job", "c5renamed");
             update.Update = true;
@@ -201,6 +204,13 @@ namespace ElleLix.Historian.OData.Tests
             overwrite.Overwrite = true;
 
             Assert.Equal(HttpStatusCode.Unauthorized, Upsert("c5bea", overwrite).StatusCode);
+            Assert.Single(ListContents("c5bea", new ContentQueryParameter { URL = new[] { "c5-over" } }));
+
+            // An overwrite whose content cannot be stored leaves the existing one in place.
+            var noLayout = NewContent("C5 Over", "c5-over-bea");
+            noLayout.Overwrite = true;
+            noLayout.DynamicProperties.Clear();
+            Assert.Equal(HttpStatusCode.InternalServerError, Upsert("c5bea", noLayout, true).StatusCode);
             Assert.Single(ListContents("c5bea", new ContentQueryParameter { URL = new[] { "c5-over" } }));
 
             Assert.Equal(HttpStatusCode.Created, Upsert("c5bea", overwrite, true).StatusCode);

@@ -100,7 +100,9 @@ namespace ElleLix.Historian.OData.Repositories
             contentSqlEntity.LastSharedDate = (!string.IsNullOrEmpty(Convert.ToString(contentData.SharedDateTime)))
                                                         ? DateTime.Parse(Convert.ToString(contentData.SharedDateTime))
                                                         : (DateTime?)null;
-            contentSqlEntity.LastAccessDate = DateTime.Parse(Convert.ToString(contentData.LastAccessedDateTime));
+            contentSqlEntity.LastAccessDate = (!string.IsNullOrEmpty(Convert.ToString(contentData.LastAccessedDateTime)))
+                                                        ? DateTime.Parse(Convert.ToString(contentData.LastAccessedDateTime))
+                                                        : (DateTime?)null;
             contentSqlEntity.DynamicProperties = contentData.DynamicProperties;
 
             if (layoutInfo.ContainsKey(InsightContentConstant.DASHBOARDCONTENTS))

@@ -684,12 +684,6 @@ namespace ElleLix.Historian.OData.Repositories
                 return ContentHelper.GetFailureResponse("Exception when retriving content url '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
             }
 
-            response = this.DeleteContentByUrl(contentsToDelete.FirstOrDefault().URL);
-            if (!response.OperationStatus.Equals(ContentStatus.Success))
-            {
-                return ContentHelper.GetFailureResponse("Exception when deleting content url '" + contentData.Name + "'", System.Net.HttpStatusCode.Unauthorized);
-            }
-
             ContentSqlDataEntity contentSqlDataEntity = null;
 
             contentSqlDataEntity = this.contentSqlDataAdapter.ConvertToContentSqlDataEntity(contentData);
@@ -698,9 +692,18 @@ namespace ElleLix.Historian.OData.Repositories
                 return ContentHelper.GetFailureResponse("Fail in Convert to Content Sql DataEntity '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
             }
 
+            response = this.DeleteContentByUrl(contentsToDelete.FirstOrDefault().URL);
+            if (!response.OperationStatus.Equals(ContentStatus.Success))
+            {
+                return ContentHelper.GetFailureResponse("Exception when deleting content url '" + contentData.Name + "'", System.Net.HttpStatusCode.Unauthorized);
+            }
+
             response = this.contentDataAccess.CreateContent(contentSqlDataEntity);
             if (response.OperationStatus != ContentStatus.Success)
             {
+                // Put the overwritten content back: it is already deleted.
+                this.contentDataAccess.CreateContent(contentsToDelete.FirstOrDefault());
+                this.InsertUpdateSearchIndex(this.contentSqlDataAdapter.ConvertToContentEntity(contentsToDelete.FirstOrDefault(), true), InsightContentConstant.CREATE);
                 return ContentHelper.GetFailureResponse("Fail in create content name '" + contentData.Name + " Error: " + response.ErrorMessage + "'", System.Net.HttpStatusCode.InternalServerError);
             }
 
