@@ -40,7 +40,7 @@ namespace ElleLix.Historian.OData.Tests
             var names = rows.Where(r => r.FieldName == "name").ToList();
             Assert.Equal(new[] { "S6Boiler.Level", "S6Boiler.Temp", "S6Boiler overview", "S6Boiler pipes" }, names.Select(r => r.Value));
             Assert.Equal(new[] { "Tag", "Tag", "SavedContent", "SavedContent" }, names.Select(r => r.ExtendedProperties["Type"]));
-            Assert.Equal("S6Boiler.Level (Matching Field: name, Count: 1)", names[0].DisplayText);
+            Assert.Equal("S6Boiler.Level (tag in 1 source)", names[0].DisplayText);
             Assert.Contains(rows, r => r.FieldName == "keywords" && r.Value == "S6Boilers");
             Assert.DoesNotContain(rows, r => r.Value == "S6Boiler draft");
             Assert.All(rows.Skip(1), r => Assert.True(r.SearchRanking < 5000));
@@ -68,6 +68,15 @@ namespace ElleLix.Historian.OData.Tests
             Assert.Equal(new[] { "S6kPa", "S6kPaG" }, rows.Where(r => r.FieldName == "engunit").Select(r => r.Value));
             Assert.Equal(3, rows.Single(r => r.Value == "S6kPa").Count);
             Assert.Equal(2, rows.Count(r => r.FieldName == "name"));
+        }
+
+        [Fact]
+        public void AMatchAllSuggestGivesThePrimeFacetsTheLargerCount()
+        {
+            var parameters = SearchHelper.BuildSuggestParameters(new TagSuggestQueryParameters { Top = 20 }, "*");
+
+            Assert.Contains("source,count:20", parameters.Facets);
+            Assert.Contains("tagname,count:2", parameters.Facets);
         }
 
         [Fact]

@@ -93,10 +93,10 @@ namespace ElleLix.Historian.OData
                                     else
                                     {
                                         currentRecordSearchRankingValue = searchRankingValue--;
-                                        facetKey = SearchHelper.GetFieldName(facetKey);
+                                        var fieldName = SearchHelper.GetFieldName(facetKey);
                                         TagSuggest ts = new TagSuggest
                                         {
-                                            FieldName = facetKey,
+                                            FieldName = fieldName,
                                             Value = facetResult.Value.ToString(),
                                             Count = facetResult.Count,
                                             DisplayText = GetDisplayText(facetKey, facetResult),
@@ -491,7 +491,7 @@ namespace ElleLix.Historian.OData
             }
             else
             {
-                IncludeAllSearchableFields(queryParam, index, includeCustomField, searchParameters, queryString, perFacetCount, primeFacetCount);
+                IncludeAllSearchableFields(queryParam, index, includeCustomField, searchParameters, queryString, primeFacetCount, perFacetCount);
             }
 
             if (searchParameters.SearchFields.Count <= 0)
