@@ -243,10 +243,10 @@ namespace ElleLix.Historian.OData.Repositories
             if (includeExtendedProperties && tagNamesList.Any())
             {
                 // start task to retrieve extended properties
-                antecedent = Task.Run<List<Models.TagExtendedProperty>>(() => this.GetExtenedProperties(tagNamesList));
+                antecedent = Task.Run<List<Models.TagExtendedProperty>>(() => this.GetExtendedProperties(tagNamesList));
             }
 
-            MetadataNamespace nameSpace = this.InitializeMetadaNamespace(connectionInfo);
+            MetadataNamespace nameSpace = this.InitializeMetadataNamespace(connectionInfo);
             try
             {
                 bool retry = true;
@@ -259,7 +259,6 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     else
                     {
-                        Guid errid = Guid.NewGuid();
                         Helper.ThrowQueryErrorException("GetActiveTagMetadataByTagnames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
@@ -359,13 +358,13 @@ namespace ElleLix.Historian.OData.Repositories
         /// </summary>
         /// <param name="tagNames">Tag list to retrieve properties for</param>
         /// <returns>List of extended properties.</returns>
-        private List<Models.TagExtendedProperty> GetExtenedProperties(IEnumerable<string> tagNames)
+        private List<Models.TagExtendedProperty> GetExtendedProperties(IEnumerable<string> tagNames)
         {
-            var extentedProperties = new List<Models.TagExtendedProperty>();
+            var extendedProperties = new List<Models.TagExtendedProperty>();
             
             string tagNamesString = string.Join("','", tagNames.Select(s => s.Contains("'") ? s.Replace("'", "''") : s));
             string query = string.Format(Properties.Resources.SelectExtendedPropertiesQuery, tagNamesString);
-            var config = ConfigurationManager.GetSection("SqlColumnEncryptionEnclaveProviders");
+            ConfigurationManager.GetSection("SqlColumnEncryptionEnclaveProviders");
             using (SqlConnection con = new SqlConnection(DatabaseHelper.ConnectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(query, con))
@@ -381,7 +380,7 @@ namespace ElleLix.Historian.OData.Repositories
                             p.PropertyName = rdr["PropertyName"].ToString();
                             p.Text = rdr["PropertyValue"].ToString();
                             p.Value = GetDoubleValue(p.Text);
-                            extentedProperties.Add(p);
+                            extendedProperties.Add(p);
                         }
                     }
                 }
@@ -389,7 +388,7 @@ namespace ElleLix.Historian.OData.Repositories
                 con.Close();
             }
 
-            return extentedProperties;
+            return extendedProperties;
         }
 
         /// <summary>
@@ -467,7 +466,7 @@ namespace ElleLix.Historian.OData.Repositories
         /// <returns><c>true</c> if a description or tag type filter was found, <c>false</c> otherwise</returns>
         private static bool ParseDescriptionFilter(string[] parts, out string descriptionLike, out string descriptionEquals, out string descriptionContains, out bool descriptionToUpper, out string tagTypeEquals)
         {
-            bool flag = false;
+            bool filterFound = false;
 
             descriptionLike = null;
             descriptionEquals = null;
@@ -479,14 +478,14 @@ namespace ElleLix.Historian.OData.Repositories
             {
                 if (substringofPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionLike = part.Substring(13, part.Length - 27);
                     continue;
                 }
 
                 if (substringoftoupperPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionLike = part.Substring(13, part.Length - 36);
                     descriptionToUpper = true;
                     continue;
@@ -494,14 +493,14 @@ namespace ElleLix.Historian.OData.Repositories
 
                 if (containsPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionContains = part.Substring(22, part.Length - 24);
                     continue;
                 }
 
                 if (containstoupperPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionContains = part.Substring(31, part.Length - 33);
                     descriptionToUpper = true;
                     continue;
@@ -509,14 +508,14 @@ namespace ElleLix.Historian.OData.Repositories
 
                 if (descriptioneqPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionEquals = part.Substring(16, part.Length - 17);
                     continue;
                 }
 
                 if (descriptiontoupperPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     descriptionEquals = part.Substring(25, part.Length - 26);
                     descriptionToUpper = true;
                     continue;
@@ -524,12 +523,12 @@ namespace ElleLix.Historian.OData.Repositories
 
                 if (tagtypeeqPattern.IsMatch(part))
                 {
-                    flag = true;
+                    filterFound = true;
                     tagTypeEquals = part.Substring(12, part.Length - 13);
                 }
             }
 
-            return flag;
+            return filterFound;
         }
 
         /// <summary>
@@ -667,7 +666,7 @@ namespace ElleLix.Historian.OData.Repositories
             Task<List<Models.TagExtendedProperty>> antecedent = null;
             if (includeExtendedProperties)
             {
-                antecedent = Task.Run<List<Models.TagExtendedProperty>>(() => this.GetExtenedProperties(fullyQualifiedNames));
+                antecedent = Task.Run<List<Models.TagExtendedProperty>>(() => this.GetExtendedProperties(fullyQualifiedNames));
             }
 
             StringCollection tagNames = new StringCollection();
@@ -678,7 +677,7 @@ namespace ElleLix.Historian.OData.Repositories
                 tagNames.Add(fullyQualifiedName.Replace("''", "'"));
             }            
 
-            MetadataNamespace nameSpace = this.InitializeMetadaNamespace(connectionInfo);
+            MetadataNamespace nameSpace = this.InitializeMetadataNamespace(connectionInfo);
             try
             {
                 bool retry = true;
@@ -691,7 +690,6 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     else
                     {
-                        Guid errid = Guid.NewGuid();
                         Helper.ThrowQueryErrorException("GetActiveTagMetadataByTagnames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
@@ -745,7 +743,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             Guid[] tagIdGuids = ConvertToGuids(tagIds);
 
-            MetadataNamespace nameSpace = this.InitializeMetadaNamespace(connectionInfo);
+            MetadataNamespace nameSpace = this.InitializeMetadataNamespace(connectionInfo);
             StringCollection tagNames = new StringCollection();
             try
             {
@@ -759,7 +757,6 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     else
                     {
-                        Guid errid = Guid.NewGuid();
                         Helper.ThrowQueryErrorException("GetTagNamesByTagIds", err, string.Join(",", tagIdGuids), Helper.IsArgumentError(err));
                         break;
                     }
@@ -788,7 +785,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             tagNames.AddRange(request.FullyQualifiedNames.ToArray());
 
-            MetadataNamespace nameSpace = this.InitializeMetadaNamespace(connectionInfo);
+            MetadataNamespace nameSpace = this.InitializeMetadataNamespace(connectionInfo);
 
             List<Guid> tagIds = null;
             try
@@ -803,7 +800,6 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     else
                     {
-                        Guid errid = Guid.NewGuid();
                         Helper.ThrowQueryErrorException("GetTagIdsfromTagNames", err, string.Join(",", tagNames.Cast<string>()), Helper.IsArgumentError(err));
                         break;
                     }
@@ -840,7 +836,7 @@ namespace ElleLix.Historian.OData.Repositories
         /// </summary>
         /// <param name="connectionInfo">The connection information.</param>
         /// <returns>A Metadatanamespace aaTypeMetadata object.</returns>
-        private MetadataNamespace InitializeMetadaNamespace(Tuple<string, string> connectionInfo)
+        private MetadataNamespace InitializeMetadataNamespace(Tuple<string, string> connectionInfo)
         {
             return new MetadataNamespace()
             {
@@ -898,7 +894,7 @@ namespace ElleLix.Historian.OData.Repositories
         }
 
         /// <summary>
-        /// To create amp delete tag in the repository.
+        /// To create and delete tag in the repository.
         /// </summary>
         /// <returns>Nothing</returns>
         /// <exception cref="NotImplementedException"></exception>
@@ -1121,7 +1117,7 @@ namespace ElleLix.Historian.OData.Repositories
             bool fqnToUpper;
             GetFqnFilterParts(filterParts, out fqnContains, out fqnEquals, out fqnToUpper);
 
-            var config = ConfigurationManager.GetSection("SqlColumnEncryptionEnclaveProviders");
+            ConfigurationManager.GetSection("SqlColumnEncryptionEnclaveProviders");
             using (SqlConnection con = new SqlConnection(DatabaseHelper.ConnectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(query, con))
@@ -1261,8 +1257,8 @@ namespace ElleLix.Historian.OData.Repositories
 
                 if (historianTag.TagDescription != null)
                 {
-                    string str = (descriptionToUpper ? historianTag.TagDescription.ToUpperInvariant() : historianTag.TagDescription);
-                    if ((descriptionContains != null && !str.Contains(descriptionContains)) || (descriptionLike != null && !str.Contains(descriptionLike)) || (descriptionEquals != null && str != descriptionEquals))
+                    string description = (descriptionToUpper ? historianTag.TagDescription.ToUpperInvariant() : historianTag.TagDescription);
+                    if ((descriptionContains != null && !description.Contains(descriptionContains)) || (descriptionLike != null && !description.Contains(descriptionLike)) || (descriptionEquals != null && description != descriptionEquals))
                     {
                         continue;
                     }
