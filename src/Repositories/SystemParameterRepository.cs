@@ -216,12 +216,12 @@ namespace ElleLix.Historian.OData.Repositories
                                 yield break;
                             }
 
-                            string col1 = rdr[0].ToString();
-                            string col2 = rdr[1].ToString();
+                            string name = rdr[0].ToString();
+                            string value = rdr[1].ToString();
 
-                            col2 = ParseHistorianPartner(col1, col2);
+                            value = ParseHistorianPartner(name, value);
 
-                            yield return new SystemParameter { Name = col1.Trim(), Value = col2.Trim() };
+                            yield return new SystemParameter { Name = name.Trim(), Value = value.Trim() };
                         }
                     }
                 }
