@@ -72,8 +72,7 @@ namespace ElleLix.Historian.OData.Repositories
          {
             var layoutData = JsonConvert.SerializeObject(contentSqlDataEntity.DynamicProperties);
 
-            DataTable dtChartConfigKeywordsList = null;
-            dtChartConfigKeywordsList = new DataTable();
+            DataTable dtChartConfigKeywordsList = new DataTable();
             dtChartConfigKeywordsList.Locale = CultureInfo.InvariantCulture;
             dtChartConfigKeywordsList.Columns.Add("Keyword");
 
@@ -113,7 +112,7 @@ namespace ElleLix.Historian.OData.Repositories
          }
          catch (Exception ex)
          {
-            return ContentHelper.GetFailureResponse("Creation of content '" + contentSqlDataEntity.URL + "' content name '" + contentSqlDataEntity.ContentName + "' is failed for User Name: " + contentSqlDataEntity.OwnerId + ". Error: '" + ex.Message?.ToString() + "' ", HttpStatusCode.InternalServerError);
+            return ContentHelper.GetFailureResponse("Creation of content '" + contentSqlDataEntity.URL + "' content name '" + contentSqlDataEntity.ContentName + "' is failed for User Name: " + contentSqlDataEntity.OwnerId + ". Error: '" + ex.Message + "' ", HttpStatusCode.InternalServerError);
          }
 
          return ContentHelper.SuccessResponse;
@@ -458,7 +457,6 @@ namespace ElleLix.Historian.OData.Repositories
       /// <returns>ContentResponse</returns>
       public ContentResponse DeleteContent(string contentUrl)
       {
-         ContentResponse response = ContentHelper.SuccessResponse;
          try
          {
             using (SqlConnection connection = new SqlConnection(connectionString))
@@ -481,7 +479,7 @@ namespace ElleLix.Historian.OData.Repositories
             return ContentHelper.GetFailureResponse("Exception while deleting content " + ex.Message, HttpStatusCode.InternalServerError);
          }
 
-         return response;
+         return ContentHelper.SuccessResponse;
       }
    }
 }

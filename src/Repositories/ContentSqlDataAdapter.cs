@@ -51,8 +51,8 @@ namespace ElleLix.Historian.OData.Repositories
                 CreatedDateTime = contentSqlEntity.CreationDateTime,
                 URL = contentSqlEntity.URL,
                 ContentType = contentSqlEntity.ContentType,
-                SharedDateTime = (contentSqlEntity.LastSharedDate == null) ? null : (DateTimeOffset?)contentSqlEntity.LastSharedDate,
-                LastAccessedDateTime = (contentSqlEntity.LastAccessDate == null) ? null : (DateTimeOffset?)contentSqlEntity.LastAccessDate,
+                SharedDateTime = contentSqlEntity.LastSharedDate,
+                LastAccessedDateTime = contentSqlEntity.LastAccessDate,
                 Keywords = contentSqlEntity.Keywords,
                 SharedMode = (int)GetContentShareMode(contentSqlEntity.ShareMode,
                                                      contentSqlEntity.EmbedShareMode,
@@ -107,14 +107,14 @@ namespace ElleLix.Historian.OData.Repositories
 
             if (layoutInfo.ContainsKey(InsightContentConstant.DASHBOARDCONTENTS))
             {
-                List<Dictionary<string, object>> dashBaordDetails = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(Convert.ToString(layoutInfo[InsightContentConstant.DASHBOARDCONTENTS]));
+                List<Dictionary<string, object>> dashboardDetails = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(Convert.ToString(layoutInfo[InsightContentConstant.DASHBOARDCONTENTS]));
 
-                if (dashBaordDetails.Any())
+                if (dashboardDetails.Any())
                 {
                     contentSqlEntity.DashboardContents = new List<DashboardContentSqlEntity>();
-                    foreach (Dictionary<string, object> dashbaordContentDetails in dashBaordDetails)
+                    foreach (Dictionary<string, object> dashboardContentDetails in dashboardDetails)
                     {
-                        contentSqlEntity.DashboardContents.Add(this.CreateDashboardSqlDataEntity(dashbaordContentDetails));
+                        contentSqlEntity.DashboardContents.Add(this.CreateDashboardSqlDataEntity(dashboardContentDetails));
                     }
                 }
             }
@@ -122,23 +122,23 @@ namespace ElleLix.Historian.OData.Repositories
             return contentSqlEntity;
         }
 
-        private DashboardContentSqlEntity CreateDashboardSqlDataEntity(Dictionary<string, object> dashbaordContentDetails)
+        private DashboardContentSqlEntity CreateDashboardSqlDataEntity(Dictionary<string, object> dashboardContentDetails)
         {
-            if (!dashbaordContentDetails.Any())
+            if (!dashboardContentDetails.Any())
             {
                 return null;
             }
 
             DashboardContentSqlEntity dashboardContentSqlEntity = new DashboardContentSqlEntity();
 
-            if (dashbaordContentDetails.ContainsKey("Guid"))
+            if (dashboardContentDetails.ContainsKey("Guid"))
             {
-                dashboardContentSqlEntity.ChartConfigurationUrl = Convert.ToString(dashbaordContentDetails["Guid"]);
+                dashboardContentSqlEntity.ChartConfigurationUrl = Convert.ToString(dashboardContentDetails["Guid"]);
             }
 
-            if (dashbaordContentDetails.ContainsKey(InsightContentConstant.POSITION))
+            if (dashboardContentDetails.ContainsKey(InsightContentConstant.POSITION))
             {
-                int.TryParse(Convert.ToString(dashbaordContentDetails[InsightContentConstant.POSITION]), out int position);
+                int.TryParse(Convert.ToString(dashboardContentDetails[InsightContentConstant.POSITION]), out int position);
                 dashboardContentSqlEntity.ChartConfigurationPosition = position;
             }
 
@@ -150,17 +150,17 @@ namespace ElleLix.Historian.OData.Repositories
         /// For every share mode contained in the favorite share mode, the analysis share mode,
         /// the embed share mode or the mobile share mode is set accordingly.
         /// </summary>
-        /// <param name="ContentSqlDataEntity">Analysis Sql Data entity</param>
-        /// <param name="ContentShareMode">SharedMode of the favorite</param>
-        private static void UpdateShareModeForContentSqlEntityFromFavorite(ContentSqlDataEntity ContentSqlDataEntity,
-                                                                         ShareMode ContentShareMode)
+        /// <param name="contentSqlDataEntity">Analysis Sql Data entity</param>
+        /// <param name="contentShareMode">SharedMode of the favorite</param>
+        private static void UpdateShareModeForContentSqlEntityFromFavorite(ContentSqlDataEntity contentSqlDataEntity,
+                                                                         ShareMode contentShareMode)
         {
             foreach (ShareMode shareModeEnum in Enum.GetValues(typeof(ShareMode)))
             {
-                if ((ContentShareMode | shareModeEnum) == ContentShareMode)
+                if ((contentShareMode | shareModeEnum) == contentShareMode)
                 {
                     int shareModeEnumvalue = GetSqlEntityShareModeValue(shareModeEnum);
-                    UpdateShareMode(ContentSqlDataEntity, shareModeEnum, shareModeEnumvalue);
+                    UpdateShareMode(contentSqlDataEntity, shareModeEnum, shareModeEnumvalue);
                 }
             }
         }
@@ -219,12 +219,12 @@ namespace ElleLix.Historian.OData.Repositories
             }
         }
 
-        private static ShareMode GetContentShareMode(AnalysisShareMode analysiShareMode,
+        private static ShareMode GetContentShareMode(AnalysisShareMode sqlAnalysisShareMode,
                                                      EmbedShareMode embedShareMode,
                                                      MobileShareMode mobileShareMode)
         {
             ShareMode analysisShareMode;
-            switch (analysiShareMode)
+            switch (sqlAnalysisShareMode)
             {
                 case AnalysisShareMode.AnalysisPrivateMode:
                     analysisShareMode = ShareMode.privateAnalysis;

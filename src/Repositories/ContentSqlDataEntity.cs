@@ -56,7 +56,7 @@ namespace ElleLix.Historian.OData.Repositories
         public MobileShareMode MobileShareMode { get; set; }
 
         /// <summary>
-        /// Gets or sets the List of Dashbaord
+        /// Gets or sets the List of Dashboard
         /// </summary>
         public List<DashboardContentSqlEntity> DashboardContents { get; set; }
 

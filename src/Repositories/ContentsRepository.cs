@@ -166,9 +166,7 @@ namespace ElleLix.Historian.OData.Repositories
                     this.contentDataAccess.InsertAuditLog(contentData.URL, "Shared as Embed Public");
                 }
 
-                ContentSqlDataEntity contentSqlDataEntity = null;
-
-                contentSqlDataEntity = this.contentSqlDataAdapter.ConvertToContentSqlDataEntity(contentData);
+                ContentSqlDataEntity contentSqlDataEntity = this.contentSqlDataAdapter.ConvertToContentSqlDataEntity(contentData);
                 if (contentSqlDataEntity == null)
                 {
                     return ContentHelper.GetFailureResponse("Fail in Convert to Content Sql DataEntity '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
@@ -216,14 +214,14 @@ namespace ElleLix.Historian.OData.Repositories
         {
             long utcTicks = DateTime.UtcNow.Ticks;
             var jsonData = GetSearchIndexingQueueJsonDataForAddOrUpdate(contentData, contentData.URL, string.Empty, createUpdate, utcTicks);
-            return this.contentDataAccess.InsertSearchIndexingMessage(contentData.Name + "_" + utcTicks, jsonData, "SavedContent");
+            return this.contentDataAccess.InsertSearchIndexingMessage(contentData.Name + "_" + utcTicks, jsonData, InsightContentConstant.SAVEDCONTENT);
         }
 
         /// <summary>
         /// Update content
         /// </summary>
         /// <param name="contentData">Content entity</param>
-        /// <returns>repontose</returns>
+        /// <returns>response</returns>
         private ContentResponse UpdateContent(Content contentData)
         {
             ContentResponse response = ContentHelper.SuccessResponse;
@@ -419,20 +417,16 @@ namespace ElleLix.Historian.OData.Repositories
 
         private ContentResponse DeleteContentFromSearch(string contentName, string url)
         {
-            var response = ContentHelper.SuccessResponse;
-
             long utcTicks = DateTime.UtcNow.Ticks;
             var jsonData = GetSearchIndexingQueueJsonDataForDelete(contentName, url, string.Empty, "Delete", utcTicks);
-            response = this.contentDataAccess.InsertSearchIndexingMessage(contentName + "_" + utcTicks, jsonData, "SavedContent");
-
-            return response;
+            return this.contentDataAccess.InsertSearchIndexingMessage(contentName + "_" + utcTicks, jsonData, InsightContentConstant.SAVEDCONTENT);
         }
 
         /// <summary>
         /// Share contents to tenant.
         /// </summary>
         /// <param name="chartConfigurationUrls">chart config urls</param>
-        /// <param name="sharedDate">Shares date</param>
+        /// <param name="sharedDate">Shared date</param>
         /// <returns>Status</returns>
         private ContentResponse SetContentShareModeToTenant(List<DashboardContentSqlEntity> chartConfigurationUrls, DateTime? sharedDate)
         {
@@ -457,10 +451,8 @@ namespace ElleLix.Historian.OData.Repositories
                     var contentSqlEntityCurrent = contents.FirstOrDefault();
                     if (contentSqlEntityCurrent.ShareMode != AnalysisShareMode.AnalysisPublicMode && contentSqlEntityCurrent.ShareMode != AnalysisShareMode.AnalysisTenantMode)
                     {
-                        DateTime? shareddate = null;
-
                         contentSqlEntityCurrent.ShareMode = AnalysisShareMode.AnalysisTenantMode;
-                        contentSqlEntityCurrent.LastSharedDate = !sharedDate.HasValue ? shareddate : Convert.ToDateTime(sharedDate, CultureInfo.InvariantCulture);
+                        contentSqlEntityCurrent.LastSharedDate = !sharedDate.HasValue ? (DateTime?)null : Convert.ToDateTime(sharedDate, CultureInfo.InvariantCulture);
 
                         ContentSqlDataEntity contentSqlDataEntity = new ContentSqlDataEntity();
 
@@ -492,7 +484,7 @@ namespace ElleLix.Historian.OData.Repositories
         /// <param name="content">Content entity</param>
         /// <param name="url">Url</param>
         /// <param name="tenantId">tenantId</param>
-        /// <param name="operation">operaton</param>
+        /// <param name="operation">operation</param>
         /// <param name="utcTicks">Tick counts to make json unique</param>
         /// <returns>Final formatted string</returns>
         private static string GetSearchIndexingQueueJsonDataForAddOrUpdate(Content content, string url, string tenantId, string operation, long utcTicks)
@@ -505,7 +497,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             SearchIndexQueuingInfoBodyForAddOrUpdate searchIndexQueuingInfoBody = new SearchIndexQueuingInfoBodyForAddOrUpdate();
             searchIndexQueuingInfoBody._id = url;
-            IEnumerable<string> decodedKeywords = content.Keywords.Select(t => (t = HttpUtility.UrlDecode(HttpUtility.UrlDecode(t))));
+            IEnumerable<string> decodedKeywords = content.Keywords.Select(t => HttpUtility.UrlDecode(HttpUtility.UrlDecode(t)));
             searchIndexQueuingInfoBody._keywords = decodedKeywords.ToArray();
             searchIndexQueuingInfoBody._operation = operation;
 
@@ -668,7 +660,7 @@ namespace ElleLix.Historian.OData.Repositories
         /// Access repository to overwrite content
         /// </summary>
         /// <param name="contentData">Content Data</param>
-        /// <returns>Repositroy response</returns>
+        /// <returns>Repository response</returns>
         private ContentResponse OverwriteContent(Content contentData)
         {
             ContentResponse response = ContentHelper.SuccessResponse;
@@ -684,9 +676,7 @@ namespace ElleLix.Historian.OData.Repositories
                 return ContentHelper.GetFailureResponse("Exception when retriving content url '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
             }
 
-            ContentSqlDataEntity contentSqlDataEntity = null;
-
-            contentSqlDataEntity = this.contentSqlDataAdapter.ConvertToContentSqlDataEntity(contentData);
+            ContentSqlDataEntity contentSqlDataEntity = this.contentSqlDataAdapter.ConvertToContentSqlDataEntity(contentData);
             if (contentSqlDataEntity == null)
             {
                 return ContentHelper.GetFailureResponse("Fail in Convert to Content Sql DataEntity '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
