@@ -300,7 +300,7 @@ namespace ElleLix.Historian.OData
 
             foreach (var facet in searchResult.Facets)
             {
-                if (tagSuggestResult.Find(s3 => s3.Value.ToLowerInvariant() == matchingValue.Value.ToString().ToLowerInvariant()) != null)
+                if (tagSuggestResult.Find(suggest => suggest.Value.ToLowerInvariant() == matchingValue.Value.ToString().ToLowerInvariant()) != null)
                 {
                     return true;
                 }
@@ -413,7 +413,7 @@ namespace ElleLix.Historian.OData
             return string.Format("{0}* ({1} tags)", queryParam.Query, numberofTags);
         }
 
-        internal static bool MatchingItemFound(DocumentSearchResponse searchResult, List<TagSuggest> tagSuggestResult, SearchResult matchingValue)
+        internal static bool MatchingItemFound(DocumentSearchResponse searchResult, List<TagSuggest> tagSuggestResult, SearchResult result)
         {
             if (tagSuggestResult == null || tagSuggestResult.Count == 0)
             {
@@ -422,10 +422,10 @@ namespace ElleLix.Historian.OData
 
             foreach (var facet in searchResult.Facets)
             {
-                if (matchingValue.Document.ContainsKey(facet.Key) && matchingValue.Document[facet.Key] != null)
+                if (result.Document.ContainsKey(facet.Key) && result.Document[facet.Key] != null)
                 {
-                    var compareValue = matchingValue.Document[facet.Key].ToString();
-                    if (tagSuggestResult.Find(s3 => s3.Value == compareValue) != null)
+                    var compareValue = result.Document[facet.Key].ToString();
+                    if (tagSuggestResult.Find(suggest => suggest.Value == compareValue) != null)
                     {
                         return true;
                     }
@@ -636,8 +636,7 @@ namespace ElleLix.Historian.OData
 
             if (exists.Success && exists.Exists)
             {
-                var getResult = searchClient.Indexes.GetAsync("wwhsearchindex", queryParam.SearchCancellationToken).Result.Index;
-                return getResult;
+                return searchClient.Indexes.GetAsync("wwhsearchindex", queryParam.SearchCancellationToken).Result.Index;
             }
 
             // index does not exist.
@@ -650,14 +649,14 @@ namespace ElleLix.Historian.OData
             return null;
         }
 
-        internal static void ThrowSearchErrorException(Response operationbase, string operation)
+        internal static void ThrowSearchErrorException(Response response, string operation)
         {
-            if (operationbase == null)
+            if (response == null)
             {
                 throw new Exception(string.Format("{0}: Unknown error", operation));
             }
 
-            throw new Exception(string.Format("{0} failed: Error: {1}, StatusCode: {2}", operation, operationbase.ErrorDescription, operationbase.StatusCode));
+            throw new Exception(string.Format("{0} failed: Error: {1}, StatusCode: {2}", operation, response.ErrorDescription, response.StatusCode));
         }
 
         #endregion
@@ -783,7 +782,7 @@ namespace ElleLix.Historian.OData
             var highlights = new HitHighlights();
             foreach (var document in searchResult.Document)
             {
-                var field = index.Fields.Where(filed => filed.Name.Equals(document.Key, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                var field = index.Fields.Where(f => f.Name.Equals(document.Key, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
                 if (field == null || !field.IsSearchable)
                 {
                     continue;
@@ -863,8 +862,8 @@ namespace ElleLix.Historian.OData
         //Note: - "\"" this character is purposfully kept at the end. So that " will removed at last.
         //Sample Search Key :  "auto generated.tagname" 
         internal static readonly string specialCharacters = (@"%!@#$%^&()?/>°<,:;\|}]{[~`+=-.""");
-        internal static readonly string specialCharacters2 = (@"%!@#$%^&()?/°,:;\|}]{[~`+=-.""");
-        internal static readonly char[] specialCharactersArray = specialCharacters2.ToCharArray();
+        internal static readonly string specialCharactersWithoutAngleBrackets = (@"%!@#$%^&()?/°,:;\|}]{[~`+=-.""");
+        internal static readonly char[] specialCharactersArray = specialCharactersWithoutAngleBrackets.ToCharArray();
 
         #endregion Constants
     }

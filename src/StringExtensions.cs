@@ -24,8 +24,8 @@ namespace ElleLix.Historian.OData
          }
 
          // check for chains , at the end of the key
-         var regEx1 = new Regex(@"DefaultEndpointsProtocol=([^;]+);AccountName=([^;]+);AccountKey=([^;]+);$", RegexOptions.IgnoreCase);
-         var match = regEx1.Match(connectionString);
+         var regExWithTrailingSemicolon = new Regex(@"DefaultEndpointsProtocol=([^;]+);AccountName=([^;]+);AccountKey=([^;]+);$", RegexOptions.IgnoreCase);
+         var match = regExWithTrailingSemicolon.Match(connectionString);
          if (match.Groups.Count == 4)
          {
             accountName = match.Groups[2].Value;
@@ -33,8 +33,8 @@ namespace ElleLix.Historian.OData
          }
          else
          {
-            var regEx2 = new Regex(@"DefaultEndpointsProtocol=([^;]+);AccountName=([^;]+);AccountKey=([^;]+)$", RegexOptions.IgnoreCase);
-            match = regEx2.Match(connectionString);
+            var regExWithoutTrailingSemicolon = new Regex(@"DefaultEndpointsProtocol=([^;]+);AccountName=([^;]+);AccountKey=([^;]+)$", RegexOptions.IgnoreCase);
+            match = regExWithoutTrailingSemicolon.Match(connectionString);
             if (match.Groups.Count == 4)
             {
                accountName = match.Groups[2].Value;

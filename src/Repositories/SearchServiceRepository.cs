@@ -93,7 +93,7 @@ namespace ElleLix.Historian.OData.Repositories
                 return new RepositoryResponse<TagSuggest>(suggestResult, suggestResult.Count, new NameValueCollection());
             }
 
-            LimitQueriesPerScond();
+            LimitQueriesPerSecond();
 
             var searchResults = await searchService.Documents.SearchAsync(queryString.EscapeSearchQuery(), searchParameters, queryParam.SearchCancellationToken);
             SearchHelper.ProcessFacets(searchResults, suggestResult, searchtexts, searchParameters.Facets);
@@ -145,7 +145,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             var parameters = new NameValueCollection();
 
-            LimitQueriesPerScond();
+            LimitQueriesPerSecond();
 
             // url2 encoding
             string keyValue = HttpUtility.UrlDecode(HttpUtility.UrlDecode(queryParam.KeyValue));
@@ -180,9 +180,9 @@ namespace ElleLix.Historian.OData.Repositories
          
             var searchService = new SearchIndexClient(SearchHelper.GetSearchBaseUri(), "wwhsearchindex");
 
-            var keyVaue = await GetQueryString(queryParam, queryString, keyValue, searchService);
+            var formedQuery = await GetQueryString(queryParam, queryString, keyValue, searchService);
 
-            queryString = keyVaue.Item1;
+            queryString = formedQuery.Item1;
             
             var indexSchema = SearchHelper.ReadIndex(new TagSuggestQueryParameters
             {
@@ -191,7 +191,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             Dictionary<string, double> fieldWeights = SearchHelper.GetFieldWeights(indexSchema);
 
-            var searchParameters = BuildSearchParameter(queryParam, indexSchema, fieldWeights, keyVaue.Item2);
+            var searchParameters = BuildSearchParameter(queryParam, indexSchema, fieldWeights, formedQuery.Item2);
 
 
             var searchResults = await searchService.Documents.SearchAsync(queryString.EscapeSearchQuery(), searchParameters, queryParam.SearchCancellationToken); // NOSONAR
@@ -237,11 +237,11 @@ namespace ElleLix.Historian.OData.Repositories
         #region QPS Logic
 
         /// <summary>
-        /// Limits the queries per scond.
+        /// Limits the queries per second.
         /// Based on the count in registry, this method
         /// pulls the Thread sleep time using current second count.
         /// </summary>
-        private static void LimitQueriesPerScond()
+        private static void LimitQueriesPerSecond()
         {
             while (queriesPerSecond >= GetQueriesPerSecond() && previousCounter == DateTime.Now.Second)
             {
@@ -303,12 +303,12 @@ namespace ElleLix.Historian.OData.Repositories
             var isKeyword = false;
             if (!string.IsNullOrWhiteSpace(keyValue))
             {
-                var searchText = SearchHelper.GetSearchTexts(keyValue);
+                var searchTexts = SearchHelper.GetSearchTexts(keyValue);
 
                 if (keyValue == "*")
                     queryString = "*";
                 else
-                if (keyValue.HasSpecialCharacters(SearchHelper.specialCharacters) && searchText.Length == 1 && keyValue.IndexOfAny(SearchHelper.specialCharactersArray) >= 0)
+                if (keyValue.HasSpecialCharacters(SearchHelper.specialCharacters) && searchTexts.Length == 1 && keyValue.IndexOfAny(SearchHelper.specialCharactersArray) >= 0)
                 {
                         var keywordAnalyzer = await searchService.Documents.AnalyzeAsync(keyValue, "keyword");
                         queryString = keywordAnalyzer.FirstOrDefault();
