@@ -80,7 +80,7 @@ namespace ElleLix.Historian.OData.Repositories
             var endDateTime = queryParam.EndTime.Value.UtcDateTime;
 
             NamespaceAnalogSummaryQueryArgs queryArgs = this.CreateNamespaceAnalogSummaryQueryArgs(queryParam, startDateTime, endDateTime);
-            queryArgs.SkipRows = Convert.ToUInt32(skipRows);
+            queryArgs.SkipRows = skipRows;
 
             foreach (var tagName in queryParam.FullyQualifiedTagNames)
             {
@@ -141,7 +141,7 @@ namespace ElleLix.Historian.OData.Repositories
             queryArgs.DataVersion = Helper.ConvertToHistorianDataVersion(queryParam.Version);
 
             ODataRetrievalMode odataRetrievalMode;
-            queryArgs.RetrievalMode = (HistorianRetrievalMode)(Enum.TryParse(queryParam.RetrievalMode, true, out odataRetrievalMode) ? (int)odataRetrievalMode : (int)HistorianRetrievalMode.Cyclic);
+            queryArgs.RetrievalMode = Enum.TryParse(queryParam.RetrievalMode, true, out odataRetrievalMode) ? (HistorianRetrievalMode)odataRetrievalMode : HistorianRetrievalMode.Cyclic;
             queryArgs.EndDateTime = endDateTime;
             queryArgs.StartDateTime = startDateTime;
             queryArgs.Resolution = (ulong)queryParam.Resolution;
@@ -177,7 +177,7 @@ namespace ElleLix.Historian.OData.Repositories
             uint skipRows,
             IDictionary<string, object> skipToken)
         {
-            HistorianAccessError error = default(HistorianAccessError);
+            HistorianAccessError error = null;
             List<AnalogSummary> result = new List<AnalogSummary>();
             Guid queryId = Guid.Empty;
             if (skipToken != null && skipToken.ContainsKey("QueryId"))
@@ -187,7 +187,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             var analogSummaryQuery = new AnalogSummaryQuery(RetrievalProxy, sessionId, queryId);
 
-            var paraValues = new NameValueCollection();
+            var responseHeaders = new NameValueCollection();
             uint readCount = 0;
             bool isLicenseViolation = false;
             try
@@ -249,11 +249,11 @@ namespace ElleLix.Historian.OData.Repositories
                     if (isInSkipTokenMode)
                     {
                         nextSkipToken = Helper.BuildSkipToken(result.LastOrDefault(), queryParam, analogSummaryQuery.QueryId, "0", skipRows + readCount);
-                        paraValues.Add("SkipToken", nextSkipToken);
+                        responseHeaders.Add("SkipToken", nextSkipToken);
                     }
                 }
 
-                paraValues.Add("LicenseViolation", isLicenseViolation.ToString());
+                responseHeaders.Add("LicenseViolation", isLicenseViolation.ToString());
 
                 if ((string.IsNullOrWhiteSpace(nextSkipToken)) && !analogSummaryQuery.EndQuery(ref error))
                 {
@@ -264,7 +264,7 @@ namespace ElleLix.Historian.OData.Repositories
                 }
             }
 
-            return new RepositoryResponse<AnalogSummary>(result, result.Count, paraValues);
+            return new RepositoryResponse<AnalogSummary>(result, result.Count, responseHeaders);
         }
 
         /// <summary>

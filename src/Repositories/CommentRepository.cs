@@ -105,7 +105,7 @@ namespace ElleLix.Historian.OData.Repositories
                             continue;
                         }
 
-                        if (!existingComment.CreatedUserId.ToString().Equals(this.userPrincipal.Identity.Name, StringComparison.InvariantCultureIgnoreCase))
+                        if (!existingComment.CreatedUserId.Equals(this.userPrincipal.Identity.Name, StringComparison.InvariantCultureIgnoreCase))
                         {
                             UpdateFailedResults(documentID, string.Format("Failure in updating comment: Document id '{0}' is created by other user '{1}' and you don't have permission to update it.", documentID, this.userPrincipal.Identity.Name), HttpStatusCode.Unauthorized, result);
                             continue;
@@ -448,11 +448,11 @@ namespace ElleLix.Historian.OData.Repositories
         private static string BuildCommentSQLQuery(CommentQueryParameter queryParameter)
         {
             var fqnString = string.Join("','", queryParameter.FQN.Select(s => s.Contains("'") ? s.Replace("'", "''") : s));
-            var timeCommentsKey = Convert.ToInt32(Enum.Parse(typeof(CommentType), queryParameter.Type));
+            var commentsTypeKey = Convert.ToInt32(Enum.Parse(typeof(CommentType), queryParameter.Type));
 
             string sqlQuery = string.Format(
                 Resources.CommentsQuery,
-                timeCommentsKey,
+                commentsTypeKey,
                 queryParameter.StartDateTime.Value.ToString("o"),
                 queryParameter.EndDateTime.Value.ToString("o"),
                 fqnString,

@@ -118,7 +118,7 @@ namespace ElleLix.Historian.OData.Repositories
                 this.queryId = query.QueryId;
                 stopWatchStartQuery.Stop();
 
-                bool violationOccured = false;
+                bool violationOccurred = false;
 
                 uint pvBatchSize = 0;
 
@@ -158,7 +158,7 @@ namespace ElleLix.Historian.OData.Repositories
                         {
                             if (query.QueryResult.QualityDetail == (uint)HistorianQualityType.LicenseViolation)
                             {
-                                violationOccured = true;
+                                violationOccurred = true;
                             }
                             else
                             {
@@ -189,15 +189,15 @@ namespace ElleLix.Historian.OData.Repositories
                 }
                 finally
                 {
-                    string skip_Token = string.Empty;
+                    string nextSkipToken = string.Empty;
                     if (queryParam.UserQueryOptions.ContainsKey("top") == false || Convert.ToInt32(queryParam.UserQueryOptions["top"]) > DefaultTop)
                     {
-                        skip_Token = BuildSkipToken(pValues, queryParam, query.QueryId, "0", skipRows + pvBatchSize);
-                        responseHeaders.Add("SkipToken", skip_Token);
+                        nextSkipToken = BuildSkipToken(pValues, queryParam, query.QueryId, "0", skipRows + pvBatchSize);
+                        responseHeaders.Add("SkipToken", nextSkipToken);
                     }
-                    responseHeaders.Add("LicenseViolation", violationOccured.ToString());
+                    responseHeaders.Add("LicenseViolation", violationOccurred.ToString());
 
-                    if (string.IsNullOrWhiteSpace(skip_Token))
+                    if (string.IsNullOrWhiteSpace(nextSkipToken))
                     {
                         if (!query.EndQuery(out queryError) && queryError != null &&
                             queryError.Error.ErrorCode != HistorianAccessError.ErrorValue.QueryLimitExceeded &&

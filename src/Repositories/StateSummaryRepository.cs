@@ -150,7 +150,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             StateSummaryQuery qry = new StateSummaryQuery(RetrievalProxy, sessionId, queryId);
 
-            NameValueCollection parameters = new NameValueCollection();
+            NameValueCollection responseHeaders = new NameValueCollection();
             uint fetchedRowsCount = 0;
             bool licenseViolation = false;
             try
@@ -197,17 +197,17 @@ namespace ElleLix.Historian.OData.Repositories
                 if (!queryParam.UserQueryOptions.ContainsKey("top") || Convert.ToInt32(queryParam.UserQueryOptions["top"]) > 5000)
                 {
                     skipTokenString = Helper.BuildSkipToken(values.LastOrDefault(), queryParam, qry.QueryId, "0", skipRows + fetchedRowsCount);
-                    parameters.Add("SkipToken", skipTokenString);
+                    responseHeaders.Add("SkipToken", skipTokenString);
                 }
                 
-                parameters.Add("LicenseViolation", licenseViolation.ToString());
+                responseHeaders.Add("LicenseViolation", licenseViolation.ToString());
 
                 if (string.IsNullOrWhiteSpace(skipTokenString) && !qry.EndQuery(ref error) && error != null && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Valid_Data && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Data)
                 {
                     Helper.ThrowQueryErrorException("StateSummary EndQuery", error, Helper.LogNamespaceStateSummaryQueryArgs(queryArgs), false);
                 }
             }
-           return new RepositoryResponse<ElleLix.Historian.Models.StateSummary>(values, values.Count, parameters);
+           return new RepositoryResponse<ElleLix.Historian.Models.StateSummary>(values, values.Count, responseHeaders);
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace ElleLix.Historian.OData.Repositories
         public Task<RepositoryResponse<Summary>> GetValues(CancellationToken cancellationToken, SummaryQueryParameter queryParam)
         {
             List<Summary> results = new List<Summary>();
-            NameValueCollection queryOptions = new NameValueCollection();
+            NameValueCollection responseHeaders = new NameValueCollection();
             Helper.ValidateSummaryRetrievalMode(queryParam);
 
             DateTime startDateTimeUtc = queryParam.StartTime.Value.UtcDateTime;
@@ -107,14 +107,14 @@ namespace ElleLix.Historian.OData.Repositories
             Dictionary<string, List<Summary>> combinedSummaryValues =
                 MergeSummaryResult(analogSummaryValues.Item1, stateSummaryValues.Item1);
 
-            foreach (var combinedSummaryValue in combinedSummaryValues.Keys)
+            foreach (var fullyQualifiedName in combinedSummaryValues.Keys)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }
 
-                foreach (var value in combinedSummaryValues[combinedSummaryValue])
+                foreach (var value in combinedSummaryValues[fullyQualifiedName])
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -126,8 +126,8 @@ namespace ElleLix.Historian.OData.Repositories
             }
 
             bool isLicenseViolation = analogSummaryValues.Item2 || stateSummaryValues.Item2;
-            queryOptions.Add("LicenseViolation", isLicenseViolation.ToString());
-            return Task.FromResult(new RepositoryResponse<Summary>(results, results.Count, queryOptions));
+            responseHeaders.Add("LicenseViolation", isLicenseViolation.ToString());
+            return Task.FromResult(new RepositoryResponse<Summary>(results, results.Count, responseHeaders));
         }
 
         /// <summary>
@@ -173,13 +173,13 @@ namespace ElleLix.Historian.OData.Repositories
         private Dictionary<string, List<Summary>> MergeSummaryResult(Dictionary<string, Summary> analogSummaryValues, Dictionary<string, Summary> stateSummaryValues)
         {
             Dictionary<string, List<Summary>> mergedSummary = new Dictionary<string, List<Summary>>();
-            IEnumerable<string> combinedSummaryValues = stateSummaryValues.Keys.Union(analogSummaryValues.Keys);
+            IEnumerable<string> combinedKeys = stateSummaryValues.Keys.Union(analogSummaryValues.Keys);
 
             if (analogSummaryValues.Count > stateSummaryValues.Count)
             {
-                combinedSummaryValues = analogSummaryValues.Keys.Union(stateSummaryValues.Keys);
+                combinedKeys = analogSummaryValues.Keys.Union(stateSummaryValues.Keys);
             }
-            foreach (var key in combinedSummaryValues)
+            foreach (var key in combinedKeys)
             {
                 Summary mergedValue;
                 if (analogSummaryValues.ContainsKey(key))
@@ -221,7 +221,7 @@ namespace ElleLix.Historian.OData.Repositories
             var queryArgs = new NamespaceAnalogSummaryQueryArgs();
             queryArgs.DataVersion = Helper.ConvertToHistorianDataVersion(queryParam.Version);
             ODataRetrievalMode genericRetrievalMode;
-            queryArgs.RetrievalMode = (HistorianRetrievalMode)(Enum.TryParse(queryParam.RetrievalMode, true, out genericRetrievalMode) ? (int)genericRetrievalMode : 0);
+            queryArgs.RetrievalMode = Enum.TryParse(queryParam.RetrievalMode, true, out genericRetrievalMode) ? (HistorianRetrievalMode)genericRetrievalMode : HistorianRetrievalMode.Cyclic;
             queryArgs.EndDateTime = endDateTime;
             queryArgs.StartDateTime = startDateTime;
             queryArgs.Resolution = (ulong)queryParam.Resolution;
@@ -243,7 +243,7 @@ namespace ElleLix.Historian.OData.Repositories
             var queryArgs = new NamespaceStateSummaryQueryArgs();
             queryArgs.DataVersion = Helper.ConvertToHistorianDataVersion(queryParam.Version);
             ODataRetrievalMode genericRetrievalMode;
-            queryArgs.RetrievalMode = (HistorianRetrievalMode)(Enum.TryParse(queryParam.RetrievalMode, true, out genericRetrievalMode) ? (int)genericRetrievalMode : 0);
+            queryArgs.RetrievalMode = Enum.TryParse(queryParam.RetrievalMode, true, out genericRetrievalMode) ? (HistorianRetrievalMode)genericRetrievalMode : HistorianRetrievalMode.Cyclic;
             queryArgs.EndDateTime = endDateTime;
             queryArgs.StartDateTime = startDateTime;
             queryArgs.Resolution = (ulong)queryParam.Resolution;
@@ -276,10 +276,10 @@ namespace ElleLix.Historian.OData.Repositories
                 if (!query.StartQuery(queryArgs, out error))
                 {
                     if (error == null ||
-                        ((error.ErrorCode != (HistorianAccessError.ErrorValue)127) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)129) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)9) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)30)))
+                        ((error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_Connected_Offline) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_Unable_To_Connect) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Data) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Valid_Data)))
                     {
                         Helper.ThrowQueryErrorException("AnalogSummary StartQuery", error, Helper.LogNamespaceAnalogSummaryQueryArgs(queryArgs), Helper.IsArgumentError(error));
                     }
@@ -296,7 +296,7 @@ namespace ElleLix.Historian.OData.Repositories
 
                         if (query.QueryResult != null)
                         {
-                            if (query.QueryResult.QualityDetail == 33)
+                            if (query.QueryResult.QualityDetail == QualityDetail.MaximumTagCountExceeded)
                             {
                                 isLicenseViolation = true;
                                 continue;
@@ -311,7 +311,7 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     while (queryResultCount < queryArgs.BatchSize);
 
-                    if (error != null && error.ErrorCode != (HistorianAccessError.ErrorValue)30 && error.ErrorCode != (HistorianAccessError.ErrorValue)9)
+                    if (error != null && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Valid_Data && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Data)
                     {
                         Helper.ThrowQueryErrorException("AnalogSummary MoveNext", error, Helper.LogNamespaceAnalogSummaryQueryArgs(queryArgs), false);
                     }
@@ -351,10 +351,10 @@ namespace ElleLix.Historian.OData.Repositories
                 if (!query.StartQuery(namespaceStateSummaryQueryArgs, out error))
                 {
                     if (error == null ||
-                        ((error.ErrorCode != (HistorianAccessError.ErrorValue)127) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)129) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)9) &&
-                         (error.ErrorCode != (HistorianAccessError.ErrorValue)30)))
+                        ((error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_Connected_Offline) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_Unable_To_Connect) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Data) &&
+                         (error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Valid_Data)))
                     {
                         Helper.ThrowQueryErrorException("StateSummary StartQuery", error, Helper.LogNamespaceStateSummaryQueryArgs(namespaceStateSummaryQueryArgs), Helper.IsArgumentError(error));
                     }
@@ -371,7 +371,7 @@ namespace ElleLix.Historian.OData.Repositories
 
                         if (query.QueryResult != null)
                         {
-                            if (query.QueryResult.QualityDetail == 33)
+                            if (query.QueryResult.QualityDetail == QualityDetail.MaximumTagCountExceeded)
                             {
                                 isLicenseViolation = true;
                                 continue;
@@ -386,7 +386,7 @@ namespace ElleLix.Historian.OData.Repositories
                     }
                     while (queryResultCount < namespaceStateSummaryQueryArgs.BatchSize);
 
-                    if (error != null && error.ErrorCode != (HistorianAccessError.ErrorValue)30 && error.ErrorCode != (HistorianAccessError.ErrorValue)9)
+                    if (error != null && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Valid_Data && error.ErrorCode != HistorianAccessError.ErrorValue.Historian_Server_No_Data)
                     {
                         Helper.ThrowQueryErrorException("StateSummary MoveNext", error, Helper.LogNamespaceStateSummaryQueryArgs(namespaceStateSummaryQueryArgs), false);
                     }
@@ -431,14 +431,14 @@ namespace ElleLix.Historian.OData.Repositories
             splitList?.Add(CreateSplitStateStatistics(stateSummaryQueryResult));
 
             List<StateStatistics> containedList = summaryDictionary[stateKeyName].Contained as List<StateStatistics>;
-            containedList?.Add(CreateContaiedStateStatistics(stateSummaryQueryResult));
+            containedList?.Add(CreateContainedStateStatistics(stateSummaryQueryResult));
         }
 
         /// <summary>
         /// Create a contained State Statistics object.
         /// </summary>
         /// <param name="stateSummaryQueryResult">The State summary QueryResult object</param>
-        private StateStatistics CreateContaiedStateStatistics(StateSummaryQueryResult stateSummaryQueryResult)
+        private StateStatistics CreateContainedStateStatistics(StateSummaryQueryResult stateSummaryQueryResult)
         {
             return new StateStatistics
             {
@@ -514,7 +514,7 @@ namespace ElleLix.Historian.OData.Repositories
                     Count = analogSummaryQueryResult.ValueCount,
                 };
 
-            Summary summary = new Summary
+            return new Summary
             {
                 StartDateTime = analogSummaryQueryResult.StartDateTime,
                 EndDateTime = analogSummaryQueryResult.EndDateTime,
@@ -523,8 +523,6 @@ namespace ElleLix.Historian.OData.Repositories
                 Analog = analog,
                 FullyQualifiedName = analogSummaryQueryResult.TagName
             };
-
-            return summary;
         }
 
         #endregion
