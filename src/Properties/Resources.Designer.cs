@@ -48,7 +48,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to UPDATE dbo.Comment SET DELVERSION =:ver WHERE ID =:id .
+        ///   Looks up a localized string similar to DECLARE @loggedInUserKey int = (SELECT UserKey FROM dbo.UserDetail WHERE UserName = SUSER_SNAME()); SELECT TOP ({4}) C.CommentsKey, C.CommentsTypeKey, C.FQN, C.DateTimeUtc, C.Content, C.CommentsShareMode, U.UserName, C.CreationDateTimeUtc, C.ModifiedDateTimeUtc, C.LastSharedDateTimeUtc FROM dbo.Comments C WITH (NOLOCK) INNER JOIN dbo.UserDetail U WITH (NOLOCK) ON U.UserKey = C.CommentsOwnerKey WHERE C.CommentsTypeKey = {0} AND C.DateTimeUtc BETWEEN &apos;{1}&apos; AND &apos;{2}&apos; AND C.FQN IN (&apos;{3}&apos;).
         /// </summary>
         internal static string CommentsQuery {
             get {
@@ -57,7 +57,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT * FROM dbo.Comment WHERE ID =:id .
+        ///   Looks up a localized string similar to SELECT C.CommentsKey, C.CommentsTypeKey, C.FQN, C.DateTimeUtc, C.Content, C.CommentsShareMode, U.UserName, C.CreationDateTimeUtc, C.ModifiedDateTimeUtc, C.LastSharedDateTimeUtc FROM dbo.Comments C WITH (NOLOCK) INNER JOIN dbo.UserDetail U WITH (NOLOCK) ON U.UserKey = C.CommentsOwnerKey WHERE C.CommentsKey = {0}.
         /// </summary>
         internal static string CommentsQueryById {
             get {
@@ -66,7 +66,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to update aspip.dbo.COMMENT SET deleted= 1 WHERE EVENT_ID =:id .
+        ///   Looks up a localized string similar to DELETE FROM dbo.Comments WHERE CommentsKey IN ({0}).
         /// </summary>
         internal static string DeleteComments {
             get {
@@ -75,7 +75,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to partnerType = &apos;Historian&apos;.
+        ///   Looks up a localized string similar to HistorianPartner.
         /// </summary>
         internal static string HistorianPartnerColumnName {
             get {
@@ -102,7 +102,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The data version UTCLastModified is not in the correct format.
+        ///   Looks up a localized string similar to Invalid data version &apos;{0}&apos;..
         /// </summary>
         internal static string InvalidDataVersion {
             get {
@@ -111,7 +111,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to NotSet.
+        ///   Looks up a localized string similar to Invalid interpolation type &apos;{0}&apos;..
         /// </summary>
         internal static string INVALIDINTERPOLATIONTYPE {
             get {
@@ -120,7 +120,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to NotSet.
+        ///   Looks up a localized string similar to Invalid quality rule &apos;{0}&apos;..
         /// </summary>
         internal static string INVALIDQUALITYRULE {
             get {
@@ -129,7 +129,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT  * from Tag stg WHERE tag_group_id IN (&apos;{0}&apos;).
+        ///   Looks up a localized string similar to SELECT b.TagName, b.Description FROM dbo.Tag b WITH (NOLOCK) WHERE b.TagName IS NOT NULL {0} ORDER BY b.TagName OFFSET {1} ROWS.
         /// </summary>
         internal static string PrivateGroupTagsQueryString {
             get {
@@ -138,7 +138,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to aahtagGroup_.
+        ///   Looks up a localized string similar to 2000.
         /// </summary>
         internal static string PrivateTagGroupsKeyPrefix {
             get {
@@ -147,7 +147,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT stg.key, stg.name, stg.parent_key FROM TagGroup stg WHERE stg.name LIKE &apos;aah%&apos;.
+        ///   Looks up a localized string similar to SELECT b.TagName, b.Description FROM dbo.Tag b WITH (NOLOCK) WHERE b.TagName IS NOT NULL {0} ORDER BY b.TagName OFFSET {1} ROWS.
         /// </summary>
         internal static string PublicGroupTagsQueryString {
             get {
@@ -156,7 +156,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to aah%.
+        ///   Looks up a localized string similar to 1000.
         /// </summary>
         internal static string PublicTagGroupsKeyPrefix {
             get {
@@ -165,7 +165,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT  * FROM dbo.Comment.
+        ///   Looks up a localized string similar to SELECT Name, Value FROM dbo.SystemParameter WITH (NOLOCK) ORDER BY Name.
         /// </summary>
         internal static string SelectAllQuery {
             get {
@@ -174,7 +174,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT key, name, parent_key FROM TagGroup.
+        ///   Looks up a localized string similar to SELECT TOP {0} g.GroupKey, g.GroupName, g.GroupType, g.ParentKey, g.Scope FROM (SELECT GroupKey, GroupName, GroupType, ParentKey, N&apos;Public&apos; AS Scope FROM dbo.PublicGroup WITH (NOLOCK) UNION ALL SELECT GroupKey, GroupName, GroupType, ParentKey, N&apos;Private&apos; AS Scope FROM dbo.PrivateGroup WITH (NOLOCK) WHERE UserName = SUSER_SNAME()) g WHERE g.GroupName &gt; N&apos;{1}&apos; ORDER BY g.GroupName, g.Scope DESC, g.GroupKey.
         /// </summary>
         internal static string SelectAllTagGroupsQuery {
             get {
@@ -183,7 +183,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT  * from comment where synctopic =:syncTopic and noun =:noun and verb =:verb and agent =:agent .
+        ///   Looks up a localized string similar to SELECT Name, Value FROM dbo.SystemParameter WITH (NOLOCK) WHERE Name = N&apos;{0}&apos;.
         /// </summary>
         internal static string SelectByNameQuery {
             get {
@@ -192,7 +192,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT extend_prop_dict.id as PropId, extend_prop_dict.name as PropName, extend_prop_dict.value as PropType,  extendedType_props.value as PropValue from aspip.dbo.EXTENDED_TYPE_PROP extendedType_props with (nolock) INNER JOIN aspip.dbo.EXTENDED_PROP_DICT extend_prop_dict with (nolock)  on extendedType_props.key1 = extend_prop_dict.id   WHERE extendedType_props.typedef_id = &apos;{0}&apos; .
+        ///   Looks up a localized string similar to SELECT TagName, PropertyName, PropertyValue FROM dbo.TagExtendedProperty WITH (NOLOCK) WHERE TagName IN (&apos;{0}&apos;) ORDER BY TagName, PropertyName.
         /// </summary>
         internal static string SelectExtendedPropertiesQuery {
             get {
@@ -201,7 +201,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT key, name FROM TagGroup WHERE key = &apos;{0}&apos;.
+        ///   Looks up a localized string similar to SELECT GroupKey, GroupName, GroupType, ParentKey, N&apos;Private&apos; AS Scope FROM dbo.PrivateGroup WITH (NOLOCK) WHERE CAST(GroupKey AS NVARCHAR(20)) = N&apos;{0}&apos; AND UserName = SUSER_SNAME().
         /// </summary>
         internal static string SelectPrivateGroupByTagGroupIdQuery {
             get {
@@ -210,7 +210,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT key, name FROM TagGroup WHERE parent_key &lt;&gt; 0 and deleted=0 and name not like &apos;aah%&apos;.
+        ///   Looks up a localized string similar to SELECT TOP {0} GroupKey, GroupName, GroupType, ParentKey, N&apos;Private&apos; AS Scope FROM dbo.PrivateGroup WITH (NOLOCK) WHERE CAST(ParentKey AS NVARCHAR(20)) = N&apos;{1}&apos; AND UserName = SUSER_SNAME() AND GroupName &gt; N&apos;{2}&apos; ORDER BY GroupName, GroupKey.
         /// </summary>
         internal static string SelectPrivateTagGroupsByParentKey {
             get {
@@ -219,7 +219,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT key, name FROM TagGroup WHERE key = &apos;{0}&apos;.
+        ///   Looks up a localized string similar to SELECT GroupKey, GroupName, GroupType, ParentKey, N&apos;Public&apos; AS Scope FROM dbo.PublicGroup WITH (NOLOCK) WHERE CAST(GroupKey AS NVARCHAR(20)) = N&apos;{0}&apos;.
         /// </summary>
         internal static string SelectPublicGroupByTagGroupIdQuery {
             get {
@@ -228,7 +228,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT key, name FROM TagGroup WHERE parent_key &lt;&gt; 0 and deleted=0 and name like &apos;aah%&apos;.
+        ///   Looks up a localized string similar to SELECT TOP {0} GroupKey, GroupName, GroupType, ParentKey, N&apos;Public&apos; AS Scope FROM dbo.PublicGroup WITH (NOLOCK) WHERE CAST(ParentKey AS NVARCHAR(20)) = N&apos;{1}&apos; AND GroupName &gt; N&apos;{2}&apos; ORDER BY GroupName, GroupKey.
         /// </summary>
         internal static string SelectPublicTagGroupsByParentKey {
             get {
@@ -237,7 +237,7 @@ namespace ElleLix.Historian.OData.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to  SELECT key, name, tagname, datatype, deleted FROM dbo.Tag WITH (READUNCOMMITTED) ORDER BY key.
+        ///   Looks up a localized string similar to SELECT TagName, Description FROM dbo.Tag WITH (NOLOCK) WHERE TagName IS NOT NULL {1} ORDER BY TagName OFFSET {0} ROWS.
         /// </summary>
         internal static string TagsQueryString {
             get {
