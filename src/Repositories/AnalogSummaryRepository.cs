@@ -58,9 +58,11 @@ namespace ElleLix.Historian.OData.Repositories
         /// <returns>Analog Summary Data with skipToken</returns>
         public Task<RepositoryResponse<AnalogSummary>> GetValues(SummaryQueryParameter queryParam, IDictionary<string, object> skipToken = null)
         {
-            var cancellationTokenSource = new CancellationTokenSource();
-            cancellationTokenSource.CancelAfter(30000);
-            return this.GetValues(cancellationTokenSource.Token, queryParam, skipToken);
+            using (var cancellationTokenSource = new CancellationTokenSource())
+            {
+                cancellationTokenSource.CancelAfter(30000);
+                return this.GetValues(cancellationTokenSource.Token, queryParam, skipToken);
+            }
         }
 
         /// <summary>
@@ -89,7 +91,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             var sessionId = string.IsNullOrWhiteSpace(queryParam.SessionId) ? SessionId : queryParam.SessionId;
 
-            return Task.FromResult(this.GetAnalogSummary(queryArgs, sessionId, queryParam, skipRows, skipToken));
+            return Task.FromResult(this.GetAnalogSummary(queryArgs, sessionId, queryParam, skipRows, skipToken, cancellationToken));
         }
 
         /// <summary>
@@ -169,13 +171,15 @@ namespace ElleLix.Historian.OData.Repositories
         /// <param name="queryParam">Query paramters from OData query</param>
         /// <param name="skipRows">No of Rows to skip</param>
         /// <param name="skipToken">Skiptoken</param>
+        /// <param name="cancellationToken">Cancellation token</param>
         /// <returns>Analog Summary Data</returns>
         private RepositoryResponse<AnalogSummary> GetAnalogSummary(
             NamespaceAnalogSummaryQueryArgs queryArgs,
             string sessionId,
             SummaryQueryParameter queryParam,
             uint skipRows,
-            IDictionary<string, object> skipToken)
+            IDictionary<string, object> skipToken,
+            CancellationToken cancellationToken)
         {
             HistorianAccessError error = null;
             List<AnalogSummary> result = new List<AnalogSummary>();
@@ -209,6 +213,7 @@ namespace ElleLix.Historian.OData.Repositories
                 {
                     do
                     {
+                        cancellationToken.ThrowIfCancellationRequested();
                         if (!analogSummaryQuery.MoveNext(ref error))
                         {
                             break;

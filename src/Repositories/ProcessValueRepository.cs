@@ -146,6 +146,7 @@ namespace ElleLix.Historian.OData.Repositories
 
                     do
                     {
+                        cancellationToken.ThrowIfCancellationRequested();
                         stopWatchGetValue.Start();
                         hasMoreRows = query.MoveNext(out queryError);
                         stopWatchGetValue.Stop();

@@ -38,10 +38,12 @@ namespace ElleLix.Historian.OData.Repositories
         /// <returns></returns>
         public Task<RepositoryResponse<ElleLix.Historian.Models.StateSummary>> GetValues(SummaryQueryParameter queryParam, IDictionary<string, object> skipToken = null)
         {
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-            cancellationTokenSource.CancelAfter(30000);
+            using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource())
+            {
+                cancellationTokenSource.CancelAfter(30000);
 
-            return GetValues(cancellationTokenSource.Token, queryParam, skipToken);
+                return GetValues(cancellationTokenSource.Token, queryParam, skipToken);
+            }
         }
 
         /// <summary>
@@ -72,7 +74,7 @@ namespace ElleLix.Historian.OData.Repositories
 
             string sessionId = string.IsNullOrWhiteSpace(queryParam.SessionId) ? SessionId : queryParam.SessionId;
 
-            return Task.FromResult(GetStateSummary(queryArgs, sessionId, queryParam, skipRows, skipToken));
+            return Task.FromResult(GetStateSummary(queryArgs, sessionId, queryParam, skipRows, skipToken, cancellationToken));
         }
 
         #endregion Public Methods
@@ -138,8 +140,9 @@ namespace ElleLix.Historian.OData.Repositories
         /// <param name="queryParam">The query param.</param>
         /// <param name="skipRows">The skip rows.</param>
         /// <param name="skipToken">The skip token.</param>
+        /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns></returns>
-        private RepositoryResponse<ElleLix.Historian.Models.StateSummary> GetStateSummary(NamespaceStateSummaryQueryArgs queryArgs, string sessionId, SummaryQueryParameter queryParam, uint skipRows, IDictionary<string, object> skipToken)
+        private RepositoryResponse<ElleLix.Historian.Models.StateSummary> GetStateSummary(NamespaceStateSummaryQueryArgs queryArgs, string sessionId, SummaryQueryParameter queryParam, uint skipRows, IDictionary<string, object> skipToken, CancellationToken cancellationToken)
         {
             HistorianAccessError error = null;
             List<ElleLix.Historian.Models.StateSummary> values = new List<ElleLix.Historian.Models.StateSummary>();
@@ -169,6 +172,7 @@ namespace ElleLix.Historian.OData.Repositories
                 {
                     do
                     {
+                        cancellationToken.ThrowIfCancellationRequested();
                         if (!qry.MoveNext(ref error))
                         {
                             break;

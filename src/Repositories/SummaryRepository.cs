@@ -63,9 +63,11 @@ namespace ElleLix.Historian.OData.Repositories
         /// <returns>Task containing repository object</returns>
         public Task<RepositoryResponse<Summary>> GetValues(SummaryQueryParameter queryParam)
         {
-            var cancellationTokenSource = new CancellationTokenSource();
-            cancellationTokenSource.CancelAfter(30000);
-            return GetValues(cancellationTokenSource.Token, queryParam);
+            using (var cancellationTokenSource = new CancellationTokenSource())
+            {
+                cancellationTokenSource.CancelAfter(30000);
+                return GetValues(cancellationTokenSource.Token, queryParam);
+            }
         }
 
         /// <summary>

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using ElleLix.Historian.Models;
+using ElleLix.Historian.OData.Repositories;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -203,6 +205,19 @@ namespace ElleLix.Historian.OData.Tests
             query.StartTime = East(query.StartTime);
             query.EndTime = East(query.EndTime);
             Assert.Equal(Start.UtcDateTime, repository.GetValues(query).Result.Items.First().StartDateTime);
+        }
+
+        [Fact]
+        public void ProcessValuesAndSummariesStopWhenTheirTokenIsCancelled()
+        {
+            var cancelled = new CancellationToken(true);
+            var values = (ProcessValueRepository)TestHost.Factory.GetProcessValueRepositoryAsync(TestHost.As("alice")).Result;
+            var analog = (AnalogSummaryRepository)TestHost.Factory.GetAnalogSummaryRepositoryAsync(TestHost.As("alice")).Result;
+            var state = (StateSummaryRepository)TestHost.Factory.GetStateSummaryRepositoryAsync(TestHost.As("alice")).Result;
+
+            Assert.Throws<OperationCanceledException>(() => values.GetValues(cancelled, Query("Full", "R4Flow.PV"), null).Result);
+            Assert.Throws<OperationCanceledException>(() => analog.GetValues(cancelled, Summary(1800000, 60, "R4Flow.PV")).Result);
+            Assert.Throws<OperationCanceledException>(() => state.GetValues(cancelled, Summary(1800000, 60, "R4Mode")).Result);
         }
 
         private static RepositoryResponse<ProcessValue> Values(HistorianQueryParameter query, IDictionary<string, object> skipToken = null)
