@@ -137,11 +137,11 @@ namespace ElleLix.Historian.OData.Repositories
          }
          catch (SqlException sqlException)
          {
-            return ContentHelper.GetFailureResponse("Insert search indexing message falied with exception " + sqlException.InnerException?.ToString() + "' ", HttpStatusCode.InternalServerError);
+            return ContentHelper.GetFailureResponse("Insert search indexing message falied with exception " + sqlException.Message + "' ", HttpStatusCode.InternalServerError);
          }
          catch (Exception exception)
          {
-            return ContentHelper.GetFailureResponse("Insert search indexing message falied with exception " + exception.InnerException?.ToString() + "' ", HttpStatusCode.InternalServerError);
+            return ContentHelper.GetFailureResponse("Insert search indexing message falied with exception " + exception.Message + "' ", HttpStatusCode.InternalServerError);
          }
 
          return ContentHelper.SuccessResponse;
@@ -165,7 +165,7 @@ namespace ElleLix.Historian.OData.Repositories
          }
          catch (Exception)
          {
-            return Convert.ToBoolean(isExist);
+            throw;
          }
 
          return Convert.ToBoolean(isExist);
@@ -344,6 +344,7 @@ namespace ElleLix.Historian.OData.Repositories
          }
          catch (Exception)
          {
+            throw;
          }
 
          return userKey;
@@ -440,11 +441,11 @@ namespace ElleLix.Historian.OData.Repositories
          }
          catch (SqlException sqlException)
          {
-            return ContentHelper.GetFailureResponse("Insert audit log failed with exception " + sqlException.InnerException?.ToString() + "' ", HttpStatusCode.InternalServerError);
+            return ContentHelper.GetFailureResponse("Insert audit log failed with exception " + sqlException.Message + "' ", HttpStatusCode.InternalServerError);
          }
          catch (Exception exception)
          {
-            return ContentHelper.GetFailureResponse("Insert audit log failed with exception " + exception.InnerException?.ToString() + "' ", HttpStatusCode.InternalServerError);
+            return ContentHelper.GetFailureResponse("Insert audit log failed with exception " + exception.Message + "' ", HttpStatusCode.InternalServerError);
          }
 
          return ContentHelper.SuccessResponse;

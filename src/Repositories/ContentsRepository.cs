@@ -58,7 +58,9 @@ namespace ElleLix.Historian.OData.Repositories
                     var contentResponse = ContentHelper.SuccessResponse;
                     if (string.IsNullOrEmpty(url))
                     {
-                        response = ContentHelper.GetFailureResponse("Content Url is empty", System.Net.HttpStatusCode.BadRequest);
+                        response.OperationStatus = ContentStatus.Failure;
+                        response.StatusCode = System.Net.HttpStatusCode.BadRequest;
+                        response.ErrorMessage = "Content Url is empty";
                     }
                     else
                     {
@@ -116,7 +118,12 @@ namespace ElleLix.Historian.OData.Repositories
             try
             {
                 List<Content> contentEntityList;
-                this.ListContents(query, out contentEntityList);
+                HResult result = this.ListContents(query, out contentEntityList);
+                if (result == HResult.STORAGEEXCEPTION || result == HResult.EXCEPTION)
+                {
+                    throw new Exception("Failed to get contents. Error: " + result);
+                }
+
                 if (contentEntityList == null)
                 {
                     return await Task.FromResult(new RepositoryResponse<Content>(new List<Content>(), 0, new System.Collections.Specialized.NameValueCollection()));
@@ -199,7 +206,11 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception e)
             {
-                this.DeleteContentFromSearch(contentData.Name, contentData.URL);
+                if (!contentData.Overwrite && !contentData.Update && !contentData.Duplicate)
+                {
+                    this.DeleteContentFromSearch(contentData.Name, contentData.URL);
+                }
+
                 return ContentHelper.GetFailureResponse("Failed to add/update content. Encountered an exception '" + e.Message + "'", System.Net.HttpStatusCode.InternalServerError);
             }
         }
@@ -272,7 +283,7 @@ namespace ElleLix.Historian.OData.Repositories
             {
                 ContentSqlDataEntity contentSqlDataEntityExists = new ContentSqlDataEntity();
                 this.contentDataAccess.GetContentLayout(contentSqlDataEntity.URL, ref contentSqlDataEntityExists);
-                if (contentSqlDataEntityExists == null && !contentSqlDataEntityExists.DynamicProperties.Any())
+                if (contentSqlDataEntityExists?.DynamicProperties == null || !contentSqlDataEntityExists.DynamicProperties.Any())
                 {
                     return ContentHelper.GetFailureResponse("Fail to get content layout '" + decodedContentName + "'", System.Net.HttpStatusCode.InternalServerError);
                 }
@@ -465,6 +476,11 @@ namespace ElleLix.Historian.OData.Repositories
                             {
                                 Content content = this.contentSqlDataAdapter.ConvertToContentEntity(contentSqlEntityCurrent, true);
                                 response = this.InsertUpdateSearchIndex(content, InsightContentConstant.CREATE);
+                            }
+
+                            if (response.OperationStatus != ContentStatus.Success)
+                            {
+                                return response;
                             }
                         }
                     }
@@ -685,7 +701,7 @@ namespace ElleLix.Historian.OData.Repositories
             response = this.DeleteContentByUrl(contentsToDelete.FirstOrDefault().URL);
             if (!response.OperationStatus.Equals(ContentStatus.Success))
             {
-                return ContentHelper.GetFailureResponse("Exception when deleting content url '" + contentData.Name + "'", System.Net.HttpStatusCode.Unauthorized);
+                return ContentHelper.GetFailureResponse("Exception when deleting content url '" + contentData.Name + "'", System.Net.HttpStatusCode.InternalServerError);
             }
 
             response = this.contentDataAccess.CreateContent(contentSqlDataEntity);

@@ -164,6 +164,12 @@ namespace ElleLix.Historian.OData.Tests
             update.Update = true;
             Assert.Equal(HttpStatusCode.OK, Upsert("c5ann", update).StatusCode);
 
+            // An update that fails keeps the content in the search index.
+            var noLayout = NewContent("C5 Job trend renamed", "c5-job");
+            noLayout.Update = true;
+            noLayout.DynamicProperties.Clear();
+            Assert.Equal(HttpStatusCode.InternalServerError, Upsert("c5ann", noLayout).StatusCode);
+
             Content listed = Assert.Single(ListContents("c5ann", new ContentQueryParameter { URL = new[] { "c5-job" }, IncludeLayoutData = true }));
             Assert.Equal("C5 Job trend renamed", listed.Name);
             Assert.Equal("c5ann", listed.UserID);
@@ -239,6 +245,11 @@ namespace ElleLix.Historian.OData.Tests
             ContentResponse response = Contents("c5ann").DeleteAsync(new[] { string.Empty }, CancellationToken.None).Result;
             Assert.Equal(ContentStatus.Failure, response.OperationStatus);
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+
+            // An empty URL keeps the failures of the URLs before it.
+            response = Contents("c5ann").DeleteAsync(new[] { "c5-none", string.Empty }, CancellationToken.None).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, Assert.Single(response.FailedResults).StatusCode);
         }
     }
 }
