@@ -124,22 +124,22 @@ namespace ElleLix.Historian.OData.Repositories
 
                             cmd.Parameters.Add("@CommentsType", System.Data.SqlDbType.NVarChar).Value = existingComment.Type;
                             cmd.Parameters.Add("@Content", System.Data.SqlDbType.NVarChar).Value = comment.Text;
-                            var sharedModeEnum = Enum.Parse(typeof(CommentSharedMode), comment.SharedMode);
-                            cmd.Parameters.Add("@CommentsShareMode", System.Data.SqlDbType.Int).Value = Convert.ToInt32(sharedModeEnum);
-
-                            if (comment.SharedTime.HasValue)
-                            {
-                                var sqlParameterSharedTimeSharedMode = cmd.Parameters.Add("@LastSharedDateTimeUtc", System.Data.SqlDbType.DateTime2);
-                                sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.UtcDateTime;
-
-                                var sqlParameterSharedTimeForSharedModeLocal = cmd.Parameters.Add("@LastSharedDateTime", System.Data.SqlDbType.DateTime2);
-                                sqlParameterSharedTimeForSharedModeLocal.Value = comment.SharedTime.Value.ToLocalTime().DateTime;
-                            }
-
-                            cmd.Parameters.Add("@CommentsKey", System.Data.SqlDbType.Int).Value = Convert.ToInt32(comment.Id);
-
                             try
                             {
+                                var sharedModeEnum = Enum.Parse(typeof(CommentSharedMode), comment.SharedMode);
+                                cmd.Parameters.Add("@CommentsShareMode", System.Data.SqlDbType.Int).Value = Convert.ToInt32(sharedModeEnum);
+
+                                if (comment.SharedTime.HasValue)
+                                {
+                                    var sqlParameterSharedTimeSharedMode = cmd.Parameters.Add("@LastSharedDateTimeUtc", System.Data.SqlDbType.DateTime2);
+                                    sqlParameterSharedTimeSharedMode.Value = comment.SharedTime.Value.UtcDateTime;
+
+                                    var sqlParameterSharedTimeForSharedModeLocal = cmd.Parameters.Add("@LastSharedDateTime", System.Data.SqlDbType.DateTime2);
+                                    sqlParameterSharedTimeForSharedModeLocal.Value = comment.SharedTime.Value.ToLocalTime().DateTime;
+                                }
+
+                                cmd.Parameters.Add("@CommentsKey", System.Data.SqlDbType.Int).Value = Convert.ToInt32(comment.Id);
+
                                 cmd.ExecuteNonQuery();
                             }
                             catch (Exception ex)
@@ -439,7 +439,7 @@ namespace ElleLix.Historian.OData.Repositories
             }
             catch (Exception)
             {
-                comment = null;
+                throw;
             }
 
             return comment;

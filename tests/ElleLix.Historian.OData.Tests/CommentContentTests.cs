@@ -113,6 +113,14 @@ namespace ElleLix.Historian.OData.Tests
             CommentResponse deleted = Comments("c5bea").DeleteCommentsAsync(new[] { own.Id, "987654" }, CancellationToken.None).Result;
             Assert.Equal(new[] { HttpStatusCode.Unauthorized, HttpStatusCode.NotFound }, deleted.FailedResults.Select(r => r.StatusCode));
             Assert.Equal("C5 ann's", Comments("c5ann").GetCommentByIdAsync(own.Id, CancellationToken.None).Result.Text);
+
+            // A comment without a shared mode fails alone: the rest of the batch is still updated.
+            var noMode = new Comment { Id = own.Id, Update = true, Text = "C5 no mode", Type = "ProcessValue" };
+            var edited = new Comment { Id = own.Id, Update = true, Text = "C5 ann's, edited", Type = "ProcessValue", SharedMode = "Public" };
+            CommentResponse partly = Comments("c5ann").UpsertAsync(new[] { noMode, edited }, CancellationToken.None).Result;
+            Assert.Equal(CommentStatus.PartialSuccess, partly.OperationStatus);
+            Assert.Single(partly.FailedResults);
+            Assert.Equal("C5 ann's, edited", Comments("c5ann").GetCommentByIdAsync(own.Id, CancellationToken.None).Result.Text);
         }
 
         [Fact]
