@@ -665,7 +665,7 @@ namespace ElleLix.Historian.OData
 
         private static double UpdateSuggestRecords(List<TagSuggest> tagSuggestResult, string matchingFieldName, string matchingValue, double searchRanking, bool isKeyword = false, string documentType = "")
         {
-            var existingSuggest = tagSuggestResult.Where(tsr => (tsr.FieldName == matchingFieldName && tsr.Value.ToUpperInvariant() == matchingValue.ToUpperInvariant())).FirstOrDefault();
+            var existingSuggest = tagSuggestResult.Where(tsr => (tsr.FieldName == SearchHelper.GetFieldName(matchingFieldName) && tsr.Value.ToUpperInvariant() == matchingValue.ToUpperInvariant())).FirstOrDefault();
             if (existingSuggest == null)
             {
                 var currentRecordSearchRankingValue = 0.0;
@@ -764,7 +764,7 @@ namespace ElleLix.Historian.OData
                 j++;
                 if (j < searchTextSplit.Length)
                 {
-                    if (searchTextString.EndsWith("*"))
+                    if (query?.EndsWith("*") == true)
                     {
                         query = query + " ";
                     }

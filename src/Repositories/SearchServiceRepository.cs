@@ -229,7 +229,7 @@ namespace ElleLix.Historian.OData.Repositories
         {
             if (queryParam.IncludeSearchSummary)
             {
-                originalQueryTop = originalQueryTop - 1; // NOSONAR
+                originalQueryTop = queryParam.Top - 1; // NOSONAR
                 queryParam.Top -= 1;
             }
         }
@@ -243,22 +243,21 @@ namespace ElleLix.Historian.OData.Repositories
         /// </summary>
         private static void LimitQueriesPerSecond()
         {
-            while (queriesPerSecond >= GetQueriesPerSecond() && previousCounter == DateTime.Now.Second)
-            {
-                Thread.Sleep(1000 - DateTime.Now.Millisecond);
-            }
-
             lock (queryLock)
             {
+                while (queriesPerSecond >= GetQueriesPerSecond() && previousCounter == DateTime.Now.Second)
+                {
+                    Thread.Sleep(1000 - DateTime.Now.Millisecond);
+                }
+
                 if (previousCounter != DateTime.Now.Second)
                 {
                     queriesPerSecond = 0;
                 }
 
                 previousCounter = DateTime.Now.Second;
+                Interlocked.Increment(ref queriesPerSecond);
             }
-
-            Interlocked.Increment(ref queriesPerSecond);
         }
 
         #endregion QPS Logic
@@ -274,11 +273,12 @@ namespace ElleLix.Historian.OData.Repositories
         {
             try
             {
-                var registryKey = Registry.LocalMachine.OpenSubKey("Software\\ElleLix\\Historian\\Programs\\aahOWINHOST", false);
-
-                if (registryKey != null)
+                using (var registryKey = Registry.LocalMachine.OpenSubKey("Software\\ElleLix\\Historian\\Programs\\aahOWINHOST", false))
                 {
-                    return Convert.ToInt32(registryKey.GetValue("QueriesPerSecond", DefaultQueriesPerSecond));
+                    if (registryKey != null)
+                    {
+                        return Convert.ToInt32(registryKey.GetValue("QueriesPerSecond", DefaultQueriesPerSecond));
+                    }
                 }
             }
             catch (System.Exception)

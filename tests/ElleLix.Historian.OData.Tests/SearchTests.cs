@@ -25,6 +25,8 @@ namespace ElleLix.Historian.OData.Tests
             Queue("s6url3", "Create", "S6 Pipes");
             Queue("s6url3", "Update", "S6Boiler pipes", "S6Pipes");
             Queue("s6url2", "Delete", null);
+            Queue("s6twin1", "Create", "Twin trend");
+            Queue("s6twin2", "Create", "Twin trend");
         }
 
         private static ISearchServiceRepository Search => TestHost.Factory.GetSearchServiceRepositoryAsync(TestHost.As("alice")).Result;
@@ -56,6 +58,10 @@ namespace ElleLix.Historian.OData.Tests
             Assert.All(contents, r => Assert.Equal("SavedContent", r.ExtendedProperties["Type"]));
             Assert.Equal(new[] { "S6Boiler.Level", "S6Boiler.Temp" }, tags.Select(r => r.Value).OrderBy(v => v));
             Assert.All(tags, r => Assert.Equal("name", r.FieldName));
+
+            // A name that several documents share is one row that counts them.
+            var twins = Search.GetSuggestDocuments(new TagSuggestQueryParameters { Query = "Twin", Type = "SavedContent", SearchFields = new[] { "name" }, Top = 10 }).Result.Items;
+            Assert.Equal(2, Assert.Single(twins).Count);
         }
 
         [Fact]
@@ -68,6 +74,10 @@ namespace ElleLix.Historian.OData.Tests
             Assert.Equal(new[] { "S6kPa", "S6kPaG" }, rows.Where(r => r.FieldName == "engunit").Select(r => r.Value));
             Assert.Equal(3, rows.Single(r => r.Value == "S6kPa").Count);
             Assert.Equal(2, rows.Count(r => r.FieldName == "name"));
+
+            // With the search summary, matching documents add no rows once Top - 1 rows are there: here the facets fill them.
+            var capped = Search.GetSuggestDocuments(new TagSuggestQueryParameters { Query = "S6 pipe", Top = 3, IncludeSearchSummary = true }).Result.Items;
+            Assert.DoesNotContain(capped, r => r.FieldName == "keywords" || r.FieldName == "description");
         }
 
         [Fact]
@@ -116,6 +126,13 @@ namespace ElleLix.Historian.OData.Tests
             var tags = Search.GetSearchDocuments(new TagSearchQueryParameters { KeyFieldName = "description", KeyValue = "S6 pipe pressure", Top = 5 }).Result.Items;
 
             Assert.Equal("S6Pipe.A", Assert.Single(tags).TagName);
+        }
+
+        [Fact]
+        public void ASuggestQueryEndsEachWordWithOneWildcard()
+        {
+            Assert.Equal("S6* pipe*", SearchHelper.GetFormattedQuery("S6 pipe"));
+            Assert.Equal("S6* a* b* c*", SearchHelper.GetFormattedQuery("S6 a-b c"));
         }
 
         [Fact]
