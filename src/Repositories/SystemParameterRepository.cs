@@ -216,8 +216,8 @@ namespace ElleLix.Historian.OData.Repositories
                                 yield break;
                             }
 
-                            string name = rdr[0].ToString();
-                            string value = rdr[1].ToString();
+                            string name = rdr[0].ToString().Trim();
+                            string value = rdr[1].ToString().Trim();
 
                             value = ParseHistorianPartner(name, value);
 

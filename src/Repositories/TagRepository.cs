@@ -71,7 +71,7 @@ namespace ElleLix.Historian.OData.Repositories
         /// </summary>
         ~TagRepository()
         {
-            this.Dispose(true);
+            this.Dispose(false);
         }
 
         /// <summary>

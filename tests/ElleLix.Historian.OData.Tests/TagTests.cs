@@ -173,6 +173,9 @@ INSERT INTO PrivateGroupTag (GroupKey, NameKey) SELECT 33, NameKey FROM Tag WHER
 
                 ISystemParameterRepository withPort = TestHost.Factory.GetSystemParameterRepositoryAsync(TestHost.As("T3alice"), 8080).Result;
                 Assert.Equal("https://T3host:8080/odata/", withPort.GetSystemParameterByNameAsync("historianpartner").Result.Value);
+
+                TestHost.Sql("UPDATE SystemParameter SET Value = 'T3host  ' WHERE Name = 'HistorianPartner'");
+                Assert.Equal("https://T3host/odata/", TestHost.Factory.GetSystemParameterRepositoryAsync(TestHost.As("T3alice")).Result.GetSystemParameterByNameAsync("HistorianPartner").Result.Value);
             }
             finally
             {
