@@ -665,7 +665,9 @@ namespace ElleLix.Historian.OData
 
         private static double UpdateSuggestRecords(List<TagSuggest> tagSuggestResult, string matchingFieldName, string matchingValue, double searchRanking, bool isKeyword = false, string documentType = "")
         {
-            var existingSuggest = tagSuggestResult.Where(tsr => (tsr.FieldName == SearchHelper.GetFieldName(matchingFieldName) && tsr.Value.ToUpperInvariant() == matchingValue.ToUpperInvariant())).FirstOrDefault();
+            matchingFieldName = SearchHelper.GetFieldName(matchingFieldName);
+
+            var existingSuggest = tagSuggestResult.Where(tsr => (tsr.FieldName == matchingFieldName && tsr.Value.ToUpperInvariant() == matchingValue.ToUpperInvariant())).FirstOrDefault();
             if (existingSuggest == null)
             {
                 var currentRecordSearchRankingValue = 0.0;
@@ -678,8 +680,6 @@ namespace ElleLix.Historian.OData
                 {
                     currentRecordSearchRankingValue = searchRanking;
                 }
-
-                matchingFieldName = SearchHelper.GetFieldName(matchingFieldName);
 
                 TagSuggest ts = new TagSuggest
                 {
